@@ -20,13 +20,13 @@ public static class Autostart {
 
     public static bool IsOn {
         get {
-            using var key = Registry.CurrentUser.OpenSubKey(Run);
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Run);
             return key?.GetValue(Name) is string;
         }
     }
 
     public static void Set(bool on, string exe) {
-        using var key = Registry.CurrentUser.CreateSubKey(Run);
+        using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Run);
         // The path is quoted so that one with spaces still starts, and deleting a value that isn't
         // there doesn't throw.
         if (on)

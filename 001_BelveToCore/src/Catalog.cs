@@ -256,8 +256,8 @@ public sealed class CatalogStore(HubPaths paths, Web web, KeyRing keys, Uri base
     {
         var url = _web.Policy.Resolve(_base, FileName(channel));
         var sigUrl = _web.Policy.Resolve(_base, FileName(channel) + ".sig");
-        // At most two passes. The filter below catches NotNewer only on the first try, so a second
-        // NotNewer, or any other rejection, reaches the caller.
+        // At most two passes. The filter below catches Replayed only on the first try, so a second
+        // Replayed, or any other rejection, reaches the caller.
         for (var tries = 0; ; tries++)
         {
             byte[] json, sig;
@@ -283,7 +283,7 @@ public sealed class CatalogStore(HubPaths paths, Web web, KeyRing keys, Uri base
                 Json.Write(SeenFile(channel), new Seen { Serial = snapshot.Serial });
                 return Finish(snapshot);
             }
-            catch (CatalogRejected e) when (e.Why == CatalogRejected.NotNewer && tries == 0)
+            catch (CatalogRejected e) when (e.Why == Rejection.Replayed && tries == 0)
             {
                 // Waits twice the usual retry delay, then fetches both files again.
                 await Task.Delay(_web.RetryDelay * 2, stop).ConfigureAwait(false);

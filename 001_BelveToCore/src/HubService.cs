@@ -289,6 +289,8 @@ public sealed class HubService : IDisposable
 
     public async Task Refresh()
     {
+        // This PC has nothing to fetch: its builds folder is read again, off the caller's thread.
+        if (ThisPC) { await Task.Run(ReadBuilds).ConfigureAwait(false); return; }
         // Each call creates its own token source and replaces _check, which makes any earlier
         // pending call stale.
         CancellationTokenSource mine;
@@ -319,7 +321,7 @@ public sealed class HubService : IDisposable
         {
             // ConfigureAwait(false) continues on the thread pool, which is why show takes the lock
             // itself.
-            var c = await _store.Fetch(Settings.Channel).ConfigureAwait(false);
+            var c = await _store.Fetch(Settings.Channel, mine.Token).ConfigureAwait(false);
             show(() => { Online = true; Trouble = null; Distrusted = false; Use(c); });
         }
         catch (CatalogRejected e)
@@ -584,10 +586,10 @@ public sealed class HubService : IDisposable
             catch (PackageRejected ex)
             {
                 File.Delete(part);
-                // Rethrown unless the rejection is WrongType or TooBroken, Fetch returned true,
-                // and no retry has happened yet. For example, a first TooBroken calls StartOver
+                // Rethrown unless the rejection is WrongHash or BadArchive, Fetch returned true,
+                // and no retry has happened yet. For example, a first BadArchive calls StartOver
                 // and loops, and a second one reaches the queue as a failure.
-                if (ex.Why is not (Rejection.WrongType or Rejection.TooBroken) || !done || again) throw;
+                if (ex.Why is not (Rejection.WrongHash or Rejection.BadArchive) || !done || again) throw;
                 Queue.StartOver(j);
                 again = true;
                 continue;
@@ -695,14 +697,14 @@ public sealed class HubService : IDisposable
     }
 
     /// <summary>
-    /// Refuses while a job is Waiting, Running or Installing, or while the app runs. Other job
+    /// Refuses while a job is Waiting, Downloading or Installing, or while the app runs. Other job
     /// states pass.
     /// </summary>
     private void MustBeIdle(InstalledApp a)
     {
         // A version still being fetched is not one to roll back to, and
         // must not be removed while it is being written.
-        if (Queue.Find(a.Id) is { State: JobState.Waiting or JobState.Running or JobState.Installing })
+        if (Queue.Find(a.Id) is { State: JobState.Waiting or JobState.Downloading or JobState.Installing })
             throw new InvalidOperationException(a.Name + " is being updated. Cancel that first.");
         if (Runner.IsRunning(a))
             throw new InvalidOperationException(a.Name + " is running. Close it first.");

@@ -405,4 +405,17 @@ public sealed partial class Installer
                     Discard(d);
         return removed;
     }
+
+    /// <summary>
+    /// Deletes a folder and everything in it, when there is one. Never throws: it runs in finally
+    /// blocks and after the registry has changed, so what can't be deleted is logged and left for
+    /// Mend's sweep.
+    /// </summary>
+    private void Discard(string? folder)
+    {
+        if (folder is null || !Directory.Exists(folder)) return;
+        try { Directory.Delete(folder, recursive: true); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        { _log($"{folder} can't be deleted yet: {e.Message}"); }
+    }
 }

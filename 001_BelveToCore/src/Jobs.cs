@@ -11,9 +11,6 @@ using System.IO;
 
 namespace BelveTo.Core;
 
-/// <summary>Where one download and install is up to.</summary>
-public enum JobState { Waiting, Downloading, Installing, Paused, Failed, Done }
-
 /// <summary>One download and install.
 ///
 /// It belongs to the queue, which copies it out before showing it, so whoever is drawing it

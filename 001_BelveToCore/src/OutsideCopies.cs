@@ -49,7 +49,7 @@ public static class OutsideCopies {
         // Names containing a backslash are skipped, so a name can't reach into a different key
         // below the uninstall path.
         foreach (var name in app.Detect.UninstallKeys.Where(n => !string.IsNullOrWhiteSpace(n) && !n.Contains('\\'))) {
-            foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
+            foreach (var hive in new[] { Microsoft.Win32.Registry.CurrentUser, Microsoft.Win32.Registry.LocalMachine })
             foreach (var under in Uninstall) {
                 try {
                     using var uk = hive.OpenSubKey(under + name);

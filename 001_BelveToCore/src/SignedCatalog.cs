@@ -1,6 +1,6 @@
 /*
- * Declares the reasons the PC gives for refusing a catalog or a package, and the two exceptions
- * that carry such a reason. It also holds a ring of Ed25519 public keys looked up by id, plus key
+ * Declares the two exceptions that carry a reason (Rejection.cs lists the reasons) the PC gives for
+ * refusing a catalog or a package. It also holds a ring of Ed25519 public keys looked up by id, plus key
  * creation, signing and checking through BouncyCastle's RFC 8032 code. KeyRing validates every key
  * when it is built, so Find only ever returns 32-byte keys whose shape Verify accepts.
  */
@@ -8,27 +8,6 @@ using System.Security.Cryptography;
 using Org.BouncyCastle.Crypto.Parameters;
 
 namespace BelveTo.Core;
-
-/// <summary>Why the PC refused a catalog, a package or a name (§18, §19).</summary>
-public enum Rejection
-{
-    BadEnvelope, // not an envelope, hex where base64 sits, payload missing
-    WrongFormat, // an envelope, but not this hub's (empty formats match nothing)
-    UnknownKey, // no public key with that name is compiled in
-    BadSignature, // the key is right and the bytes were changed
-    Malformed,  // the signed bytes are not a valid catalog — none of them is ever loaded
-    FormatBeyondMax, // the hub has moved to a format this build does not carry
-    Unknown, // a channel this build does not carry
-    Stale, // older than both its Expires and the PC's own staleness window
-    Rollback, // the serial does not advance (§19.6)
-    WrongSize, // a package that is not the file the catalog says it is
-    WrongHash, // a package that does not come out the way it went in
-    UnsafePath, // a name in a package that would not go where it says
-    MissingExe, // a package that does not hold the app's own program
-    BadArchive, // a package that will not open or unpack
-    TooLarge,   // a package that unpacks to more than the catalog claimed
-    Incomplete, // an envelope that holds a signature but no catalog — never what the hub sends
-}
 
 /// <summary>A catalog the PC refused, and why.</summary>
 public sealed class CatalogRejected : Exception

@@ -22,6 +22,12 @@ public sealed class UrlPolicy {
     public static readonly UrlPolicy HttpsOnly = new(loopbackHttp: false);
 
     /// <summary>
+    /// For development and for runs against a server on this machine: HTTPS, or plain HTTP to
+    /// loopback.
+    /// </summary>
+    public static readonly UrlPolicy HttpsOrLoopback = new(loopbackHttp: true);
+
+    /// <summary>
     /// HttpsOnly is built with the loopback switch off, so through it even an http address to the
     /// local machine is refused.
     /// </summary>
