@@ -194,6 +194,9 @@ public partial class App : Node
         catch (System.Exception e) when (Expected(e)) { Log(e.Message); return otherwise; }
     }
 
+    /// <summary>The hub calls this from its worker threads too, so one line is written at a time.</summary>
+    public void Log(string message) { lock (_logging) GD.Print(message); }
+
     /// <summary>Once at the start and then every six hours, and whenever the owner
     /// asks.</summary>
     public async Task Check(bool asked)
@@ -313,26 +316,26 @@ public partial class App : Node
         // A downloading app shows its job. Paused, waiting and installing are shown as words, and
         // otherwise the share is shown as a whole percent, so 0.427 gives "42%". Paused jobs get
         // the Play glyph and all others get Close, and the share feeds the button's bar.
-        if (state == AppState.Downloading && Hub.Queue.Find(a.Id) is { } job)
+        if (state == AppState.Busy && Hub.Queue.Find(a.Id) is { } job)
         {
             string text = job.State == JobState.Paused ? "Paused" : job.State == JobState.Waiting ? "Waiting"
                 : job.State == JobState.Installing ? "Installing" : $"{(int)(job.Share * 100)}%";
             return new(text, job.State == JobState.Paused ? Glyphs.Play : Glyphs.Close, true, (float)job.Share);
         }
         // A present build that is running gets a disabled Running button in place of Play.
-        if ((state is AppState.Installed or AppState.OfflineCopy or AppState.OnThisPC) && Hub.Runner.IsRunning(a.Id))
+        if ((state is AppState.Installed or AppState.Outside or AppState.Local) && Hub.Runner.IsRunning(a.Id))
             return new("Running", Glyphs.Play, false);
         // Store links are tried in a fixed order before the website. Any state not named falls to
-        // Install, NotInstalled included. A Downloading app whose job can't be found also falls to
+        // Install, NotInstalled included. A Busy app whose job can't be found also falls to
         // Install.
         return state switch
         {
-            AppState.Installed or AppState.OfflineCopy or AppState.OnThisPC => new("Play", Glyphs.Play, true),
+            AppState.Installed or AppState.Outside or AppState.Local => new("Play", Glyphs.Play, true),
             AppState.UpdateAvailable => new("Update", Glyphs.Refresh, true),
-            AppState.Premium => new("Unlock", Glyphs.Lock, true),
-            AppState.GetIt => new(a.Links.Steam is not null ? "Get on Steam"
+            AppState.Locked => new("Unlock", Glyphs.Lock, true),
+            AppState.External => new(a.Links.Steam is not null ? "Get on Steam"
                 : a.Links.Itch is not null ? "Get on itch.io" : "Open website", Glyphs.Outside, true),
-            AppState.NoBuildYet => new(Hub.ThisPC ? "No build yet" : "Coming soon", Glyphs.Clock, false),
+            AppState.ComingSoon => new(Hub.ThisPC ? "No build yet" : "Coming soon", Glyphs.Clock, false),
             _ => new("Install", Glyphs.Download, true),
         };
     }
@@ -342,15 +345,15 @@ public partial class App : Node
     public void Do(CatalogApp a)
     {
         // Runs what Main's button promises. UpdateAvailable uses the same Install as a first
-        // install, and NoBuildYet matches no case, so it does nothing.
+        // install, and ComingSoon matches no case, so it does nothing.
         switch (Hub.StateOf(a))
         {
-            case AppState.Downloading: Open("downloads"); break;
-            case AppState.Installed or AppState.OfflineCopy or AppState.OnThisPC: Play(a); break;
+            case AppState.Busy: Open("downloads"); break;
+            case AppState.Installed or AppState.Outside or AppState.Local: Play(a); break;
             case AppState.NotInstalled or AppState.UpdateAvailable: Install(a); break;
             // Browse opens only absolute https addresses, so a link in any other form is ignored.
-            case AppState.GetIt: Browse(a.Links.Steam ?? a.Links.Itch ?? a.Links.Website); break;
-            case AppState.Premium: ShowDialog(a.Name + " is a premium app",
+            case AppState.External: Browse(a.Links.Steam ?? a.Links.Itch ?? a.Links.Website); break;
+            case AppState.Locked: ShowDialog(a.Name + " is a premium app",
                 [Para("It can't be bought or unlocked yet. When that opens, this button will take your key."),
                  Buttons(("Close", CloseDialog))], 460); break;
         }
@@ -370,7 +373,7 @@ public partial class App : Node
             JobState.Waiting => "Waiting for the one before it",
             JobState.Paused => "Paused at " + size,
             JobState.Installing => (job.Stage.Length > 0 ? job.Stage : "Installing") + "…",
-            JobState.Active => job.Speed > 1
+            JobState.Downloading => job.Speed > 1
                 ? $"{size}, {Words.Bytes((long)job.Speed)} a second, {Txt.Duration((job.Total - job.Done) / job.Speed)} left"
                 : size,
             _ => "",
@@ -1019,8 +1022,8 @@ public partial class App : Node
         HBoxContainer row = Kit.Row(8);
         row.Alignment = BoxContainer.AlignmentMode.End;
         for (int i = 0; i < list.Length; i++)
-            row.AddChild(new Btn(list[i].Text, then: list[i].Then,
-                primary: i == list.Length - 1 && list[i].Text is not ("Cancel" or "Close"), danger: danger && i == list.Length - 1));
+            row.AddChild(new Btn(list[i].Text, pressed: list[i].Then,
+                accent: i == list.Length - 1 && list[i].Text is not ("Cancel" or "Close"), danger: danger && i == list.Length - 1));
         return row;
     }
 

@@ -1,6 +1,7 @@
 /*
  * Reads Godot user arguments as "--name=value" options or bare "--name" flags, adds the App node
  * once ready, and assembles the release trust settings, whose storage root "--home" can override.
+ * "--dev" adds the development key and lets plain http reach this machine, for the stand-in server.
  */
 using System;
 using System.Linq;
@@ -39,9 +40,12 @@ public sealed class Trust
         ("2026a", "VXQ82zw/2GQb/B2LfsViRp0xIaCul6MPVP5MOcRSQLE="),
     ];
 
+    /// <summary>Trusted beside Release under "--dev" only; its secret belongs to the stand-in catalog server.</summary>
+    static readonly (string Version, string Key) Dev = ("dev", "WuOhIadkkAp8aSTLZbA4nCXASowDQP7kvZWJmBfomok=");
+
     public KeyRing Keys { get; private init; }
 
-    /// <summary>HTTPS only.</summary>
+    /// <summary>HTTPS only; under "--dev" also http to this machine.</summary>
     public UrlPolicy Urls { get; private init; }
 
     public Uri Base { get; private init; }
@@ -50,11 +54,14 @@ public sealed class Trust
 
     public bool Development { get; private init; }
 
-    public static Trust Load() => new()
+    public static Trust Load() => Load(Boot.Flag("dev"));
+
+    static Trust Load(bool dev) => new()
     {
-        Keys = new KeyRing(Release),
-        Urls = UrlPolicy.HttpsOnly,
+        Keys = new KeyRing(dev ? [.. Release, Dev] : Release),
+        Urls = dev ? UrlPolicy.HttpsOrLoopback : UrlPolicy.HttpsOnly,
         Base = new Uri(ProjectSettings.GetSetting("hub/catalog/base_url").AsString()),
         Paths = new HubPaths(Boot.Arg("home") ?? HubPaths.LocalRoot),
+        Development = dev,
     };
 }

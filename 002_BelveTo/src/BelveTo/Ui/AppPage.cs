@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BelveTo.Core;
 using NorreDex.Chrome;
-using NorreDex.Chrome.Glyphs;
+using static NorreDex.Chrome.Glyphs;
 using NorreDex.Ui;
 
 namespace BelveTo.Ui;
@@ -87,9 +87,9 @@ public partial class AppPage : Page
         var i = App.Hub.Registry.Find(a.Id);
         var state = App.Hub.StateOf(a);
         // Any change in catalog serial or channel, offered version, current or previous installed
-        // version, install time, last played or state yields a different string. Active is written
+        // version, install time, last played or state yields a different string. Busy is written
         // as an empty part, and every other state by its name.
-        var shown = $"{App.Hub.Catalog.Serial}|{App.Hub.Catalog.Channel}|{a.Version}|{i?.Current.Version}|{i?.Previous?.Version}|{i?.Current.InstalledAt}|{i?.LastPlayed}|{(state == AppState.Active ? "" : state.ToString())}";
+        var shown = $"{App.Hub.Catalog.Serial}|{App.Hub.Catalog.Channel}|{a.Version}|{i?.Current.Version}|{i?.Previous?.Version}|{i?.Current.InstalledAt}|{i?.LastPlayed}|{(state == AppState.Busy ? "" : state.ToString())}";
         if (shown != _shown) { _shown = shown; Build(a, i, state); }
         // Runs whether or not a rebuild happened, so progress text is fresh either way.
         Progress();
@@ -104,7 +104,7 @@ public partial class AppPage : Page
 
         Kit.Clear(Col);
         var hub = App.Hub;
-        var back = new Btn("Back", G.Back, App.Back, underline: true) { SizeFlagsHorizontal = SizeFlags.ShrinkBegin };
+        var back = new Btn("Back", G.Back, App.Back, bare: true) { SizeFlagsHorizontal = SizeFlags.ShrinkBegin };
         Col.AddChild(Kit.Inset(back, 102, 46, 32, 6));
 
         // The row of apps along the top is how you get between them. It sits above the preview and
@@ -126,7 +126,7 @@ public partial class AppPage : Page
         side.AddChild(Kit.Text(a.Tagline, 16, 480, false, true));
         side.AddChild(Kit.Gap(0, 20));
 
-        if (state == AppState.Update)
+        if (state == AppState.UpdateAvailable)
         {
             // This reads i.Current without a null check, so the Update state relies on an
             // installed record being present.
@@ -136,7 +136,7 @@ public partial class AppPage : Page
         }
 
         // A new MainBtn each build; Progress calls its Refresh on every update.
-        _main = new MainBtn(App, a, context: true) { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _main = new MainBtn(App, a, large: true) { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         side.AddChild(_main);
         // Starts empty; Progress fills it and hides its inset when there is nothing to say.
         _under = Kit.Text("", 13, 450, true, true);
@@ -149,11 +149,11 @@ public partial class AppPage : Page
 
         // The version you already have sits under the one on offer: a quiet choice, not the
         // primary action.
-        if (state == AppState.Update)
+        if (state == AppState.UpdateAvailable)
             side.AddChild(Kit.Inset(Second("Play " + i.Current.Version + " instead", G.Play,
                 () => App.Play(a)), 0, 10, 0, 0));
         // A copy BelveTo didn't install: it can start it, but it can't take over.
-        if (state == AppState.Owned && hub.CanInstall(a))
+        if (state == AppState.Outside && hub.CanInstall(a))
             side.AddChild(Kit.Inset(Second("Install through BelveTo", G.Download, () => App.Install(a)), 0, 10, 0, 0));
         side.AddChild(Kit.Gap(0, 20));
 
@@ -299,9 +299,9 @@ public partial class AppPage : Page
         _main.Refresh();
         var state = App.Hub.StateOf(_a);
         var job = App.Hub.Queue.Find(_a.Id);
-        // A missing job also counts as not Done: job?.State is then null, so an Active app with no
+        // A missing job also counts as not Done: job?.State is then null, so a Busy app with no
         // queued job still shows the row.
-        _doing.Visible = state == AppState.Active && job?.State != JobState.Done;
+        _doing.Visible = state == AppState.Busy && job?.State != JobState.Done;
         if (job != null)
         {
             var paused = job.State == JobState.Paused;
@@ -318,12 +318,12 @@ public partial class AppPage : Page
         // A failed job's error takes the place of the state's wording, whatever the state.
         var text = failed ? job.Error : state switch
         {
-            AppState.Active => App.Progress(_a.Id),
+            AppState.Busy => App.Progress(_a.Id),
             AppState.Locked => "A premium app. Unlocking isn't open yet.",
-            AppState.Soon => App.Hub.ThisPC ? App.Hub.NoBuild(_a.Id) ?? "There is no build of it on this PC yet."
+            AppState.ComingSoon => App.Hub.ThisPC ? App.Hub.NoBuild(_a.Id) ?? "There is no build of it on this PC yet."
                 : "It isn't finished yet. When it is, you can install it right here.",
-            AppState.Owned => "You already have a copy that BelveTo didn't install. BelveTo can start it, but it can't update it.",
-            AppState.Web => "Opens in your browser.",
+            AppState.Outside => "You already have a copy that BelveTo didn't install. BelveTo can start it, but it can't update it.",
+            AppState.External => "Opens in your browser.",
             _ => "",
         };
         // Assigning only on a difference avoids restyling the label on every refresh; the colour

@@ -10,7 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using NorreDex.Chrome.Glyphs;
+using static NorreDex.Chrome.Glyphs;
 using NorreDex.Ui;
 using BelveTo.Core;
 using static BelveTo.Ui.Kit;
@@ -40,7 +40,7 @@ public partial class DownloadsPage : Page
 
     public DownloadsPage(App app) : base(app)
     {
-        _all = new Btn("Update all", G.Refresh, () => app.UpdateAll(), primary: true, height: 36);
+        _all = new Btn("Update all", G.Refresh, () => app.UpdateAll(), accent: true, height: 36);
         _clear = new Btn("Clear finished", null, () => app.Hub.Queue.ClearFinished(), height: 36);
         Title("Downloads", _clear, _all);
         _list = Kit.Col(10);
@@ -276,5 +276,12 @@ public partial class DownloadsPage : Page
             QueueRedraw();
         }
 
+        public override void _Draw()
+        {
+            // The whole width is the track; the share fills it in the app's face, faded while paused.
+            float r = Size.Y / 2;
+            Rounded(this, new Rect2(Vector2.Zero, Size), UiLook.Ink(0.08f), r);
+            if (_share > 0) Rounded(this, new Rect2(0, 0, Math.Max(Size.Y, Size.X * Math.Min(_share, 1)), Size.Y), _dim ? new Color(_fill, 0.4f) : _fill, r);
+        }
     }
 }

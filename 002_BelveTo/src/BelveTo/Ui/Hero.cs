@@ -142,7 +142,7 @@ public partial class Hero : Control
             l.AddThemeConstantOverride("shadow_offset_x", 0);
         }
         _line = Kit.Text("", 13, 500, bold: true);                 // the download size or its progress — beside the buttons
-        _main = new MainBtn(_app, app, featured: true);            // the whole app in one click — download, update, play
+        _main = new MainBtn(_app, app, large: true);               // the whole app in one click — download, update, play
         var details = new Btn("Look inside", null, () => _app.OpenApp(app.Id), false, false, "", 52);
         details.AddThemeFontSizeOverride("font_size", 15);
         // Coming-soon apps read "No build yet" on ThisPC and "Coming soon" otherwise. Other apps
@@ -173,12 +173,12 @@ public partial class Hero : Control
         // _main is null until the first Go has built the words.
         if (a == null || _main == null) return;
         _main.Refresh();
-        // Available shows the package size, Downloading shows the progress text, and every other
+        // NotInstalled shows the package size, Busy shows the progress text, and every other
         // state clears the line.
         var tx = _app.Hub.StateOf(a) switch
         {
-            AppState.Available     => Words.Bytes(a.Package.Size),   // the download this is about to be
-            AppState.Downloading   => _app.Progress(a.Id),
+            AppState.NotInstalled  => Words.Bytes(a.Package.Size),   // the download this is about to be
+            AppState.Busy          => _app.Progress(a.Id),
             _                      => ""
         };
         if (_line.Text != tx) _line.Text = tx;

@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using NorreDex.Chrome.Glyphs;
+using static NorreDex.Chrome.Glyphs;
 using BelveTo.Core;
 using BelveTo.Ui;
 namespace BelveTo.Ui
@@ -112,7 +112,7 @@ namespace BelveTo.Ui
         public override void Progress()
         {
             // Only updating cards are refreshed, which keeps this repeated call light.
-            foreach (var c in _cards) if (App.Hub.StateOf(c.A) == AppState.Updating) c.Refresh();
+            foreach (var c in _cards) if (App.Hub.StateOf(c.A) == AppState.Busy) c.Refresh();
             _hero.Refresh();
         }
 

@@ -18,11 +18,14 @@ namespace BelveTo.Ui;
 /// </summary>
 public static class Kit
 {
-    public static Godot.Label Text(string text, int size = 14, int weight = 450, bool muted = false, bool wrap = false)
+    public static Godot.Label Text(string text, int size = 14, int weight = 450, bool muted = false, bool wrap = false, bool bold = false, bool tight = false)
     {
-        // The muted flag only picks the colour; the font weight and size stay as passed.
-        Godot.Label l = UiLook.MakeLabel(text, UiLook.Body(weight), size, muted ? UiLook.Muted : UiLook.Text);
-        if (wrap)
+        // The muted flag only picks the colour; the font weight and size stay as passed, unless
+        // bold raises the weight to 700.
+        Godot.Label l = UiLook.MakeLabel(text, UiLook.Body(bold ? 700 : weight), size, muted ? UiLook.Muted : UiLook.Text);
+        // A tight paragraph wraps too, with its lines drawn a little closer together.
+        if (tight) l.AddThemeConstantOverride("line_spacing", -2);
+        if (wrap || tight)
         {
             // Word-smart wrapping needs a width to wrap within, so the label is also set to expand
             // and fill the space its container gives it.
@@ -32,9 +35,10 @@ public static class Kit
         return l;
     }
 
-    public static Godot.Label Title(string text, int size, bool wrap = false)
+    /// <summary>A heading at a page title's size unless told; serif false sets it in the body face.</summary>
+    public static Godot.Label Title(string text, int size = 30, bool wrap = false, bool serif = true)
     {
-        Godot.Label l = UiLook.MakeLabel(text, UiLook.Display(600), size, UiLook.Text);
+        Godot.Label l = UiLook.MakeLabel(text, serif ? UiLook.Display(600) : UiLook.Body(600), size, UiLook.Text);
         if (wrap)
         {
             l.AutowrapMode = TextServer.AutowrapMode.WordSmart;
@@ -57,7 +61,7 @@ public static class Kit
     }
 
     public static Godot.HBoxContainer Row(int gap, params Godot.Control[] kids) => Box(new Godot.HBoxContainer(), gap, kids);
-    public static Godot.VBoxContainer Col(int gap, params Godot.Control[] kids) => Box(new Godot.VBoxContainer(), gap, kids);
+    public static Godot.VBoxContainer Col(int gap = 0, params Godot.Control[] kids) => Box(new Godot.VBoxContainer(), gap, kids);
 
     /// <summary>Empty space of a chosen size.</summary>
     public static Godot.Control Gap(float w = 0, float h = 0) =>
@@ -68,7 +72,7 @@ public static class Kit
         new Godot.Control { SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill, MouseFilter = Godot.Control.MouseFilterEnum.Ignore };
 
     /// <summary>A margin on all four sides.</summary>
-    public static Godot.MarginContainer Inset(Godot.Control child, int left, int top, int right, int bottom)
+    public static Godot.MarginContainer Inset(Godot.Control child, int left, int top, int right = 0, int bottom = 0)
     {
         // Ignoring the mouse lets clicks in the margin reach whatever lies under the inset.
         Godot.MarginContainer m = new()
@@ -181,6 +185,13 @@ public static class Kit
         ob.ItemSelected += i => changed(ob.GetItemMetadata((int)i).AsString());
         Line(parent, name, note, ob);
         return ob;
+    }
+
+    /// <summary>Runs <paramref name="act"/> on a control and hands the same control back, so it can be styled inline.</summary>
+    public static T Also<T>(this T self, Action<T> act)
+    {
+        act(self);
+        return self;
     }
 
     public static void Clear(Godot.Node box)

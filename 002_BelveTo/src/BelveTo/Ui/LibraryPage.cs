@@ -5,7 +5,7 @@
  * app's id, version and coming-soon flag differs from the last one. Otherwise it refreshes the
  * existing cards. It then relabels the pills and calls Filter, which hides every card that fails
  * the current pill or any search word and writes the empty-state message. Frame spreads the cards
- * to fill each row, and Progress refreshes only the visible cards whose app is in the Getting
+ * to fill each row, and Progress refreshes only the visible cards whose app is in the Busy
  * state.
  */
 namespace BelveTo.Ui;
@@ -195,7 +195,7 @@ public partial class LibraryPage : Page
 	{
 		"installed" => App.Hub.Has(a.Id),
 		"not" => !App.Hub.Has(a.Id) && (!a.ComingSoon || App.Hub.ThisPC),
-		"updates" => App.Hub.StateOf(a) == AppState.Update,
+		"updates" => App.Hub.StateOf(a) == AppState.UpdateAvailable,
 		"premium" => a.Distribution == "premium",
 		_ => true,
 	};
@@ -251,7 +251,7 @@ public partial class LibraryPage : Page
 	{
 		// Only visible downloading cards are refreshed on each progress tick; the others are
 		// refreshed the next time Changed runs.
-		foreach (var (_, c) in _cards) if (c.Visible && App.Hub.StateOf(c.A) == AppState.Getting) c.Refresh();
+		foreach (var (_, c) in _cards) if (c.Visible && App.Hub.StateOf(c.A) == AppState.Busy) c.Refresh();
 	}
 
 	/// <summary>

@@ -61,6 +61,15 @@ public static class Look
 		return box;
 	}
 
+	/// <summary>A rounded panel: the raised surface at <paramref name="alpha"/> under a hairline, padded by
+	/// <paramref name="pad"/> on every side.</summary>
+	public static StyleBoxFlat Pane(int radius, float alpha, int pad)
+	{
+		var box = UiLook.Box(UiLook.Raised(alpha), radius, UiLook.Ink(0.08f), 1);
+		box.ContentMarginLeft = box.ContentMarginRight = box.ContentMarginTop = box.ContentMarginBottom = pad;
+		return box;
+	}
+
 	/// <summary>A moment that is dated; a time that has moved on is an absolute one.</summary>
 	public static string When(System.DateTime utc)
 	{

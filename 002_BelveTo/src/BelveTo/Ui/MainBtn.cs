@@ -51,6 +51,29 @@ public partial class MainBtn : Button
         return new Vector2(w, 0);
     }
 
+    public override void _Draw()
+    {
+        // A pill in the app's own face, brighter under the pointer; with nothing to press it goes
+        // quiet like a disabled Btn.
+        float r = Size.Y / 2;
+        Glyphs.Rounded(this, new Rect2(Vector2.Zero, Size), Disabled ? UiLook.Ink(0.06f) : IsHovered() ? _fill.Lightened(0.12f) : _fill, r);
+        var ink = Disabled ? UiLook.Muted : UiLook.OnAccent;
+        // A running job's share is a slim bar along the bottom, between the rounded ends.
+        if (_offer.Share >= 0)
+        {
+            var track = new Rect2(r, Size.Y - 7, Size.X - 2 * r, 3);
+            Glyphs.Rounded(this, track, new Color(ink, 0.18f), 1.5f);
+            Glyphs.Rounded(this, new Rect2(track.Position, new Vector2(track.Size.X * Mathf.Clamp(_offer.Share, 0, 1), 3)), ink, 1.5f);
+        }
+        // Glyph and words are centred together; the glyph takes 1.5 font sizes before the words.
+        var font = UiLook.Body(650);
+        string text = _offer.Text ?? "";
+        float w = font.GetStringSize(text, HorizontalAlignment.Left, -1, _size).X + _size * 1.5f;
+        float x = (Size.X - w) / 2;
+        Glyphs.Draw(this, _offer.Glyph, new Vector2(x + _size * 0.5f, r), _size * 1.15f, ink, 1.5f);
+        DrawString(font, new Vector2(x + _size * 1.5f, r + _size * 0.36f), text, HorizontalAlignment.Left, -1, _size, ink);
+    }
+
     public void Refresh()
     {
         var o = _app.Main(_a);

@@ -15,7 +15,7 @@ namespace BelveTo.Ui;
 /// margins. Pages do not scroll themselves; the column does. Independent
 /// panes inside a page still scroll on their own, as they should.
 /// </summary>
-public abstract class Page : Control
+public abstract partial class Page : Control
 {
     protected readonly App App;
     protected readonly VBoxContainer Col;

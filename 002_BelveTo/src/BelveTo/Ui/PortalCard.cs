@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using NorreDex.Chrome;
 using static NorreDex.Chrome.Glyphs;
 using NorreDex.Gallery;
+using NorreDex.Ui;
 using BelveTo.Core;
 
 namespace BelveTo.Ui;
@@ -138,11 +139,11 @@ public partial class PortalCard:Control
 		bool on=_hover||_focus||_over.Count>0;
 		bool held=false;
 		if(_app.CanPlay(A))_disc.Set("Play",G.Play);
-		else if(_app.Hub.StateOf(A) is AppState.NotInstalled or AppState.Installing or AppState.Downloaded)
+		else if(_app.Hub.StateOf(A) is AppState.NotInstalled or AppState.Busy or AppState.External)
 		{
 			var o=_app.Main(A);
 			// held keeps the disc up while installing, even with no pointer or focus on the card.
-			held=_app.Hub.StateOf(A)==AppState.Installing;
+			held=_app.Hub.StateOf(A)==AppState.Busy;
 			// A click away from an install is still an install — its size in the bubble, its share behind it, and the same
 			// count standing while it runs.
 			_disc.Set(_app.Hub.StateOf(A)==AppState.NotInstalled?o.Text+", "+Core.Words.Bytes(A.Package!.Size):o.Text,o.Glyph,o.Share);
@@ -177,8 +178,8 @@ public partial class PortalCard:Control
 		if(_main!=null)
 		{
 			LocalBuild? me=_app.Hub.BuildOf(A.Id);
-			line=me!=null?$"Built {Look.When(me.Built)} · {Core.Words.Bytes(me.Size)}":s==AppState.Installing?_app.Progress(A.Id)
-				:installed==null?(s==AppState.External?"Installed outside BelveTo"
+			line=me!=null?$"Built {Look.When(me.Built)} · {Core.Words.Bytes(me.Size)}":s==AppState.Busy?_app.Progress(A.Id)
+				:installed==null?(s==AppState.Outside?"Installed outside BelveTo"
 					:s==AppState.ComingSoon?(_app.Hub.ThisPC?"Nothing exported yet":"On its way")
 					:A.Package!=null?Core.Words.Bytes(A.Package.Size)+" to download":line)
 				:(installed.LastPlayed==null?"Not played yet":"Played "+Look.When(installed.LastPlayed.Value))+" · "+Core.Words.Bytes(installed.Current.Size);
@@ -190,8 +191,8 @@ public partial class PortalCard:Control
 		var st=s switch
 		{
 			AppState.UpdateAvailable=>("Update",G.Refresh,true),
-			AppState.Installed or AppState.External or AppState.Running when _main==null=>("",G.Check,false),
-			AppState.Premium=>("Premium",G.Lock,false),
+			AppState.Installed or AppState.Outside or AppState.Local when _main==null=>("",G.Check,false),
+			AppState.Locked=>("Premium",G.Lock,false),
 			AppState.ComingSoon when _main==null=>(_app.Hub.ThisPC?"No build yet":"Coming soon",G.Clock,false),
 			_=>(null,G.Photo,false)
 		};
@@ -317,6 +318,19 @@ partial class PortalCard
 			if(_glyph==glyph&&_share==share)return;
 			_glyph=glyph;_share=share;QueueRedraw();
 		}
+
+		public override void _Draw()
+		{
+			// The circle, a shade brighter under the pointer; a share runs clockwise from the top just inside its rim.
+			var c=Size/2;float r=Size.X/2;
+			DrawCircle(c,r,IsHovered()?_fill.Lightened(.12f):_fill);
+			if(_share>=0)
+			{
+				DrawArc(c,r-5,0,Mathf.Tau,48,new Color(UiLook.OnAccent,.18f),3,true);
+				DrawArc(c,r-5,-Mathf.Pi/2,-Mathf.Pi/2+Mathf.Tau*_share,48,UiLook.OnAccent,3,true);
+			}
+			Glyphs.Draw(this,_glyph,c,22,UiLook.OnAccent,1.8f);
+		}
 	}
 
 	/// <summary>The way a card is read, at the top of its latch: Update, Premium, Coming soon, or just a glyph. Nothing is
@@ -329,5 +343,18 @@ partial class PortalCard
 		/// <summary>The badge gets the words, a glyph and whether that word stands out. It redraws when any of the three
 		/// changes.</summary>
 		public void Set((string?,G,bool) what){if(_text==what.Item1&&_glyph==what.Item2&&_bright==what.Item3)return;_text=what.Item1;_glyph=what.Item2;_bright=what.Item3;QueueRedraw();}
+
+		public override void _Draw()
+		{
+			// Drawn leftward from the card's top corner: a round chip for a glyph alone, a pill for words; bright is the accent.
+			if(_text==null)return;
+			var f=UiLook.Body(650);
+			float w=_text.Length==0?24:f.GetStringSize(_text,HorizontalAlignment.Left,-1,11).X+34;
+			var pill=new Rect2(-w-10,10,w,24);
+			Glyphs.Rounded(this,pill,_bright?Look.Accent:new Color(0,0,0,.5f),12);
+			var ink=_bright?UiLook.OnAccent:UiLook.Text;
+			Glyphs.Draw(this,_glyph,pill.Position+new Vector2(12,12),13,ink,1.5f);
+			if(_text.Length>0)DrawString(f,pill.Position+new Vector2(24,16),_text,HorizontalAlignment.Left,-1,11,ink);
+		}
 	}
 }

@@ -72,6 +72,8 @@ public partial class Btn : Button
     /// Only `_bare` is read after construction, by `_Draw` for the glyph colour.
     /// </summary>
     readonly bool _bare, _accent, _danger;
+    /// <summary>The one ink of label and glyph: dark on an accent fill, the interface text elsewhere.</summary>
+    Color Words { get; }
 
     public Btn() : this("") { }
 
@@ -80,6 +82,7 @@ public partial class Btn : Button
     {
         Text = text; Glyph = glyph; ToggleMode = toggle; TooltipText = tip;
         _bare = bare; _accent = accent; _danger = danger;
+        Words = accent ? UiLook.OnAccent : UiLook.Text;
         AccessibilityName = text.Length > 0 ? text : tip;
         FocusMode = FocusModeEnum.All;
         // Icon-only buttons are square (height × height); labelled ones get their width from

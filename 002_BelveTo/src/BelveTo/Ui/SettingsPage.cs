@@ -10,7 +10,7 @@
 
 using Godot;
 using NorreDex.Chrome;
-using NorreDex.Chrome.Glyphs;
+using static NorreDex.Chrome.Glyphs;
 using BelveTo;
 using BelveTo.Core;
 

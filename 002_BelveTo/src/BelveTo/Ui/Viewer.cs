@@ -15,7 +15,6 @@ using NorreDex.Chrome;
 using NorreDex.Gallery;
 using NorreDex.Ui;
 using BelveTo.Core;
-using Kit = NorreDex.Godots.Kit;
 
 namespace BelveTo.Ui;
 
@@ -190,6 +189,22 @@ public partial class Viewer : VBoxContainer
 
         public Frame()
         {
+        }
+
+        /// <summary>
+        /// Width is the size asked of Pictures; the picture is drawn through framed.gdshader,
+        /// rounded by radius, with Over on top as a child that lets the mouse through.
+        /// </summary>
+        public Frame(App app, int width, int radius)
+        {
+            _app = app; _width = width;
+            Material = _mat = new ShaderMaterial { Shader = GD.Load<Shader>("res://src/ui/framed.gdshader") };
+            _mat.SetShaderParameter("radius", (float)radius);
+            _mat.SetShaderParameter("use_pic", 1f);
+            _over = new Over { Of = this, MouseFilter = MouseFilterEnum.Ignore };
+            _over.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+            AddChild(_over);
+            Resized += Fit;
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ public partial class Toast : PanelContainer
 
     private void Restyle()
     {
-        var box = UiLook.Box(Raised(0.97f), radius: 16, border: Ink(0.10f), gap: 1);
+        var box = UiLook.Box(Raised(0.97f), radius: 16, border: Ink(0.10f), width: 1);
         box.ContentMarginLeft = box.ContentMarginRight = 16;
         box.ContentMarginTop = box.ContentMarginBottom = 7;
         box.ShadowColor = new Color(0, 0, 0, UiLook.Light ? 0.12f : 0.40f);
