@@ -18,5 +18,4 @@ public sealed class Dictionary
 {
     private readonly System.Collections.Generic.Dictionary<Variant, Variant> _d = new();
     public Variant this[Variant key] { get => _d.GetValueOrDefault(key); set => _d[key] = value; }
-    public int Count => _d.Count;
 }

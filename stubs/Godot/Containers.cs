@@ -215,7 +215,6 @@ public partial class HFlowContainer : FlowContainer { }
 
 public partial class Range : Control
 {
-    public double MinValue { get; set; }
     public double MaxValue { get; set; } = 100;
     public double Page { get; set; }
     public double Value { get; set; }
@@ -236,7 +235,6 @@ public partial class ScrollContainer : Container
     }
 
     public ScrollMode HorizontalScrollMode { get; set; } = ScrollMode.Auto;
-    public ScrollMode VerticalScrollMode { get; set; } = ScrollMode.Auto;
     /// <summary>Scrolls a control that takes the focus into view.</summary>
     public bool FollowFocus { get; set; }
     public VScrollBar GetVScrollBar() => _v;
@@ -244,7 +242,8 @@ public partial class ScrollContainer : Container
     public int ScrollVertical
     {
         get => (int)_v.Value;
-        set { _v.Value = Math.Clamp(value, 0, Math.Max(0, _v.MaxValue - _v.Page)); Place(); }
+        // The child moves at the next layout pass, as Godot re-sorts it at the end of the frame.
+        set => _v.Value = Math.Clamp(value, 0, Math.Max(0, _v.MaxValue - _v.Page));
     }
 
     private Control Child => Sortable().FirstOrDefault();
@@ -252,7 +251,7 @@ public partial class ScrollContainer : Container
     internal override Vector2 MinSize()
     {
         Vector2 m = Child?.GetCombinedMinimumSize() ?? Vector2.Zero;
-        return new(HorizontalScrollMode == ScrollMode.Disabled ? m.X : 0, VerticalScrollMode == ScrollMode.Disabled ? m.Y : 0);
+        return new(HorizontalScrollMode == ScrollMode.Disabled ? m.X : 0, 0);
     }
 
     internal override void Sort()
@@ -260,13 +259,8 @@ public partial class ScrollContainer : Container
         Vector2 m = Child?.GetCombinedMinimumSize() ?? Vector2.Zero;
         _v.MaxValue = m.Y; _v.Page = Sz.Y;
         _v.Value = Math.Clamp(_v.Value, 0, Math.Max(0, m.Y - Sz.Y));
-        Place();
-    }
-
-    private void Place()
-    {
         if (Child is not { } c) return;
-        Vector2 m = c.GetCombinedMinimumSize(), size = m;
+        Vector2 size = m;
         if (c.SizeFlagsHorizontal.HasFlag(SizeFlags.Expand) || HorizontalScrollMode == ScrollMode.Disabled) size.X = Math.Max(Sz.X, m.X);
         if (c.SizeFlagsVertical.HasFlag(SizeFlags.Expand)) size.Y = Math.Max(Sz.Y, m.Y);
         c.SetRect(new(0, 0f - (float)_v.Value), size);

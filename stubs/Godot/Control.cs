@@ -78,7 +78,6 @@ public partial class CanvasItem : Node
     public void DrawPolyline(ReadOnlySpan<Vector2> points, Color color, float width = -1, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
     public void DrawStyleBox(StyleBox styleBox, Rect2 rect) { }
-    public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16, Color? modulate = null,
         TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
         TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
@@ -157,7 +156,6 @@ public partial class Control : CanvasItem
     public Vector2 GlobalPosition
     {
         get { Vector2 g = Pos; for (Node n = Parent; n is Control c; n = c.Parent) g += c.Pos; return g; }
-        set => Position = value - (GlobalPosition - Pos);
     }
     public Rect2 GetGlobalRect() => new(GlobalPosition, Sz);
     public Vector2 GetScreenPosition() => GlobalPosition + (GetWindow() is { } w ? (Vector2)w.Position : Vector2.Zero);

@@ -95,7 +95,7 @@ public struct Rect2I : IEquatable<Rect2I>
     public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
     public Rect2I(int x, int y, int width, int height) : this(new(x, y), new(width, height)) { }
     public readonly int Area => Size.X * Size.Y;
-    public Vector2I End { readonly get => Position + Size; set => Size = value - Position; }
+    private readonly Vector2I End => Position + Size;
     /// <summary>The overlap, or an empty rect when there is none (as Godot gives).</summary>
     public readonly Rect2I Intersection(Rect2I b)
     {
@@ -151,7 +151,6 @@ public struct Color : IEquatable<Color>
 public static class Colors
 {
     public static Color White => new(1, 1, 1);
-    public static Color Black => new(0, 0, 0);
     public static Color Transparent => new(1, 1, 1, 0);
 }
 

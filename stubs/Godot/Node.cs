@@ -230,7 +230,7 @@ public partial class SceneTree : MainLoop
         return t;
     }
 
-    public void Quit(int exitCode = 0) => ExitCode ??= exitCode;
+    public void Quit(int exitCode = 0) => ExitCode = exitCode;
 }
 
 public partial class SceneTreeTimer : RefCounted

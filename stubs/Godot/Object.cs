@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Godot engine: GodotObject with its signals, and the small value types around it
- * (StringName, NodePath, Variant, Callable, SignalAwaiter, Error, Godot.Collections). A signal is a
+ * (StringName, Variant, Callable, SignalAwaiter, Error, GD). A signal is a
  * C# event stored under Godot's snake_case name, so EmitSignal reaches the same subscribers the
  * events do, and ToSignal resumes an await when the signal is next emitted. As in Godot, an
  * exception thrown by a subscriber is printed and does not stop the others.
@@ -124,21 +124,11 @@ public sealed class StringName : IEquatable<StringName>
     public override string ToString() => _s;
 }
 
-public sealed class NodePath
-{
-    private readonly string _s;
-    public NodePath(string path) => _s = path ?? "";
-    public static implicit operator NodePath(string from) => new(from);
-    public static implicit operator string(NodePath from) => from?._s;
-    public override string ToString() => _s;
-}
-
 public readonly struct Variant : IEquatable<Variant>
 {
     internal readonly object Obj;
     private Variant(object o) => Obj = o is StringName s ? (string)s : o;
     internal static Variant From(object o) => o is Variant v ? v : new(o);
-    public bool IsNull => Obj is null;
 
     public string AsString() => Obj switch
     {
@@ -149,7 +139,6 @@ public readonly struct Variant : IEquatable<Variant>
         _ => Obj.ToString(),
     };
     public long AsInt64() => Obj is null ? 0 : Obj is string s ? long.Parse(s, CultureInfo.InvariantCulture) : Convert.ToInt64(Obj, CultureInfo.InvariantCulture);
-    public bool AsBool() => Obj is bool b ? b : Obj is not null && AsInt64() != 0;
     public override string ToString() => AsString();
 
     public static explicit operator string(Variant from) => from.AsString();
@@ -176,7 +165,6 @@ public readonly struct Callable
     private readonly Action _action;
     private Callable(Action action) => _action = action;
     public static Callable From(Action action) => new(action);
-    public void Call() => _action();
     /// <summary>Runs at the end of the current frame, as Godot's message queue does.</summary>
     public void CallDeferred(params Variant[] args) => EngineHost.Defer(_action);
 }
@@ -184,7 +172,6 @@ public readonly struct Callable
 public static class GD
 {
     public static void Print(params object[] what) => Console.WriteLine(string.Concat(what.Select(o => Variant.From(o).AsString())));
-    public static void PushWarning(params object[] what) => Console.Error.WriteLine("WARNING: " + string.Concat(what));
     public static void PushError(params object[] what) => Console.Error.WriteLine("ERROR: " + string.Concat(what));
     public static float Randf() => Random.Shared.NextSingle();
     /// <summary>The resource at a res:// path, or null (with Godot's error) when it cannot be loaded.</summary>

@@ -70,7 +70,7 @@ public static class ProjectSettings
     /// <summary>res:// is the project folder, user:// Godot's app_userdata folder for the project.</summary>
     public static string GlobalizePath(string path)
     {
-        if (path.StartsWith("res://")) return Path.Combine(Dir, path[6..]);
+        if (path.StartsWith("res://")) return Dir.TrimEnd('/') + "/" + path[6..];
         if (!path.StartsWith("user://")) return path;
         string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME") is { Length: > 0 } x ? x
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");

@@ -284,7 +284,6 @@ public partial class ShaderMaterial : Material
     private readonly System.Collections.Generic.Dictionary<string, Variant> _params = new();
     public Shader Shader { get; set; }
     public void SetShaderParameter(StringName param, Variant value) => _params[param] = value;
-    public Variant GetShaderParameter(StringName param) => _params.GetValueOrDefault(param);
 }
 
 public partial class VideoStream : Resource

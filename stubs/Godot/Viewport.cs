@@ -196,7 +196,6 @@ public partial class Window : Viewport
     [Obsolete("This method is deprecated. Use GrabFocus() instead.")]
     public void MoveToForeground() => GrabFocus();
     public int GetWindowId() => this == Tree?.Root ? 0 : -1;
-    public void Show() => Visible = true;
     public void Hide() => Visible = false;
     /// <summary>Shows the window, at the rect when one is given.</summary>
     public void Popup(Rect2I? rect = null)

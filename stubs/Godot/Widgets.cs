@@ -119,7 +119,6 @@ public partial class OptionButton : Button
         Selected = idx >= 0 && idx < ItemCount ? idx : -1;
         Text = Selected < 0 ? "" : _menu.GetItemText(Selected);
     }
-    public PopupMenu GetPopup() => _menu;
 
     internal override string Shown => FitToLongestItem && ItemCount > 0 ? Enumerable.Range(0, ItemCount).Select(GetItemText).MaxBy(s => s.Length) : Text;
     internal override float IconWidth => 16 + GetThemeConstant("h_separation");

@@ -34,10 +34,12 @@ public sealed class Driver
     /// <summary>The arguments are Godot's user arguments (those after "--").</summary>
     public Driver(params string[] userArgs) => EngineHost.UserArgs = userArgs;
 
+    /// <summary>Makes the tree with the main node and runs frames until the window has settled.</summary>
     public void Start(Node main)
     {
         Tree = EngineHost.Start(main);
         _last = _clock.Elapsed.TotalSeconds;
+        Settle();
     }
 
     /// <summary>One frame, then the rest of its time at Engine.MaxFps (60 when uncapped).</summary>
@@ -121,18 +123,24 @@ public sealed class Driver
         _ => "",
     };
 
-    /// <summary>The visible control that reads <paramref name="text"/>: exact matches before partial ones,
-    /// buttons first, then controls a click would act on, then tree order. Null when none does.</summary>
+    /// <summary>The visible control that reads <paramref name="text"/>, the best of them by rank: exact
+    /// before partial, its own text before its tooltip or accessible name, buttons before controls a
+    /// click would act on (a card under its name) before the rest; then tree order. Null when none reads it.</summary>
     public Control Find(string text)
     {
-        var shown = All(Tree.Root).OfType<Control>().Where(c => c.IsVisibleInTree()).ToList();
-        IEnumerable<string> Words(Control c) => [TextOf(c), c.TooltipText, c.AccessibilityName];
-        foreach (Func<string, bool> fits in new Func<string, bool>[] { w => w == text, w => w.Contains(text, StringComparison.OrdinalIgnoreCase) })
+        int Rank(Control c)
         {
-            var found = shown.Where(c => Words(c).Any(w => !string.IsNullOrEmpty(w) && fits(w))).ToList();
-            if (found.Count > 0) return found.FirstOrDefault(c => c is BaseButton) ?? found.FirstOrDefault(Acts) ?? found[0];
+            int kind = c is BaseButton ? 0 : Acts(c) ? 1 : 2;
+            string own = TextOf(c) ?? "";
+            string[] others = [c.TooltipText ?? "", c.AccessibilityName ?? ""];
+            if (own == text) return kind;
+            if (others.Contains(text)) return 3 + kind;
+            if (own.Contains(text, StringComparison.OrdinalIgnoreCase)) return 6 + kind;
+            if (others.Any(w => w.Contains(text, StringComparison.OrdinalIgnoreCase))) return 9 + kind;
+            return -1;
         }
-        return null;
+        return All(Tree.Root).OfType<Control>().Where(c => c.IsVisibleInTree()).Select(c => (c, r: Rank(c)))
+            .Where(x => x.r >= 0).OrderBy(x => x.r).Select(x => x.c).FirstOrDefault();
     }
 
     /// <summary>Whether a click there reaches a control that can take the focus (a card under its name).</summary>
@@ -155,16 +163,36 @@ public sealed class Driver
     /// <summary>Presses what reads TEXT; false when nothing visible does, or it is disabled.</summary>
     public bool Click(string text)
     {
+        if (text.Length == 0) { Out.WriteLine("[start] click what? Say the text of the control"); return false; }
         if (FindItem(text) is { Menu: { } menu } item) { EngineHost.Choose(menu, item.Index); return true; }
+        // A click anywhere else closes an open menu first, as it does in Godot.
+        foreach (PopupMenu open in All(Tree.Root).OfType<PopupMenu>().Where(m => m.Visible).ToList()) open.Hide();
         Control c = Find(text);
         if (c is null) { Out.WriteLine($"[start] nothing visible reads \"{text}\""); return false; }
         if (c is BaseButton { Disabled: true }) { Out.WriteLine($"[start] \"{text}\" is disabled"); return false; }
+        Control taker = c;
+        while (taker is { MouseFilter: Control.MouseFilterEnum.Ignore }) taker = taker.GetParent() as Control;
+        Reveal(taker ?? c);
         EngineHost.Hover(c);
         Vector2 at = c.GlobalPosition + c.Size / 2;
         EngineHost.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at, GlobalPosition = at }, c);
         Frame();
         EngineHost.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at, GlobalPosition = at }, c);
         return true;
+    }
+
+    /// <summary>Scrolls each scroll container around a control until the control is in view, as the user
+    /// would before clicking it.</summary>
+    private void Reveal(Control c)
+    {
+        for (Node n = c.GetParent(); n is not null; n = n.GetParent())
+        {
+            if (n is not ScrollContainer s) continue;
+            float top = c.GlobalPosition.Y - s.GlobalPosition.Y, bottom = top + c.Size.Y;
+            if (top >= 0 && bottom <= s.Size.Y) continue;
+            s.ScrollVertical += (int)MathF.Round(top < 0 ? top : Math.Min(bottom - s.Size.Y, top));
+            Frames(2);
+        }
     }
 
     /// <summary>Types into the focused text field, key by key.</summary>
