@@ -18,6 +18,7 @@ public class StartTests
         fix.Publish(1, Fix.App("alpha", "1.0.0", fix.Pack("alpha", "1.0.0")));
         var window = new Driver("--home=" + fix.Root, "--dev") { Out = TextWriter.Null };
         window.Start(new Boot());
+        for (int i = 0; i < 100 && !window.Show().Any(line => line.Contains("App alpha")); i++) window.Wait(0.1);
         foreach (var (rail, title) in new[] { ("Library", "Library"), ("Downloads", "Downloads"), ("Settings", "Settings"), ("Home", "Your collection") })
         {
             Assert.True(window.Click(rail), rail);
