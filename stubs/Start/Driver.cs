@@ -125,7 +125,8 @@ public sealed class Driver
 
     /// <summary>The visible control that reads <paramref name="text"/>, the best of them by rank: exact
     /// before partial, its own text before its tooltip or accessible name, buttons before controls a
-    /// click would act on (a card under its name) before the rest; then tree order. Null when none reads it.</summary>
+    /// click would act on (a card under its name) before the rest; then tree order. A label a click
+    /// can't act on comes after a control named exactly so (a switch beside its name). Null when none reads it.</summary>
     public Control Find(string text)
     {
         int Rank(Control c)
@@ -133,7 +134,7 @@ public sealed class Driver
             int kind = c is BaseButton ? 0 : Acts(c) ? 1 : 2;
             string own = TextOf(c) ?? "";
             string[] others = [c.TooltipText ?? "", c.AccessibilityName ?? ""];
-            if (own == text) return kind;
+            if (own == text) return kind < 2 ? kind : 5;
             if (others.Contains(text)) return 3 + kind;
             if (own.Contains(text, StringComparison.OrdinalIgnoreCase)) return 6 + kind;
             if (others.Any(w => w.Contains(text, StringComparison.OrdinalIgnoreCase))) return 9 + kind;
