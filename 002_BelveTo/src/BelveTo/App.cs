@@ -540,7 +540,7 @@ public partial class App : Node
         // bad is assigned on the worker thread and read only after Off returned true.
         if (!await Off(() => bad = Hub.Installer.Verify(i.Id))) return;
         if (bad.Count == 0) { Toast($"All {i.Current.Files.Count} files of {i.Name} are as they should be.", seconds: 4.5); return; }
-        Toast($"{bad.Count} files are damaged or missing.", seconds: 4.5);
+        Toast((bad.Count == 1 ? "One file is" : $"{bad.Count} files are") + " damaged or missing.", seconds: 4.5);
         // Repair is offered only while the catalog still lists the app and the hub allows
         // installing it. It goes through Install, like a first install. Otherwise the dialog
         // offers the folder.
