@@ -26,6 +26,3 @@ public sealed class HubSettings
     public int[]? Window { get; set; }
     public bool Maximised { get; set; }
 }
-
-/// <summary>There isn't room on the drive. The message says how much is needed and how much is free.</summary>
-public sealed class DiskFullException(string message) : IOException(message);

@@ -419,3 +419,6 @@ public sealed partial class Installer
         { _log($"{folder} can't be deleted yet: {e.Message}"); }
     }
 }
+
+/// <summary>There isn't room on the drive. The message says how much is needed and how much is free.</summary>
+public sealed class DiskFullException(string message) : IOException(message);

@@ -52,6 +52,7 @@ public sealed class Web : IDisposable
             int n;
             while ((n = await body.ReadAsync(buf, time.Token).ConfigureAwait(false)) > 0)
             {
+                time.CancelAfter(Silence);
                 if (all.Length + n > max) throw new IOException($"{url} is larger than {Words.Bytes(max)}.");
                 all.Write(buf, 0, n);
             }
