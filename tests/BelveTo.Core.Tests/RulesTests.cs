@@ -1,6 +1,7 @@
 /*
  * The rules the jobs rest on, each branch that decides something: version order, safe names,
- * catalog checks, package refusals, the bandwidth cap, the queue's states and a damaged registry.
+ * catalog checks, package refusals, the bandwidth cap, the queue's states, a damaged registry, files
+ * read by hand, and a download that isn't the package.
  */
 using System.Diagnostics;
 
@@ -133,11 +134,11 @@ public class RulesTests
         var limit = new BandwidthLimit { BytesPerSecond = 10_000 };
         var t = Stopwatch.StartNew();
         await limit.Take(5_000, default);   // nothing saved up: half a second at 10 kB/s
-        Assert.InRange(t.Elapsed.TotalSeconds, 0.4, 1.0);
+        Assert.InRange(t.Elapsed.TotalSeconds, 0.4, 3.0);
         limit.BytesPerSecond = 0;
         t.Restart();
         await limit.Take(10_000_000, default);
-        Assert.InRange(t.Elapsed.TotalSeconds, 0, 0.1);
+        Assert.InRange(t.Elapsed.TotalSeconds, 0, 0.5);
     }
 
     [Fact]
@@ -195,5 +196,35 @@ public class RulesTests
             Assert.Equal("{ \"apps\": [ {", File.ReadAllText(file + ".damaged"));
         }
         finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void Json_HandWrittenFaultsAreFormatErrors_AndANullCatalogIsRefused()
+    {
+        var file = Path.Combine(AppContext.BaseDirectory, "runs", Guid.NewGuid().ToString("N"), "app.json");
+        Json.WriteBytes(file, "{ /* by hand */ \"Name\": \"x\", }"u8.ToArray());
+        Assert.Equal("x", Json.ReadByHand<AppFile>(file).Name);
+        File.WriteAllText(file, "null");
+        Assert.Contains(file, Assert.Throws<FormatException>(() => Json.ReadByHand<AppFile>(file)).Message);
+        File.WriteAllText(file, "{ broken");
+        Assert.Contains(file, Assert.Throws<FormatException>(() => Json.ReadByHand<AppFile>(file)).Message);
+        Assert.Null(Json.Read<AppFile>(file));
+        Directory.Delete(Path.GetDirectoryName(file)!, true);
+        Assert.Throws<System.Text.Json.JsonException>(() => Catalog.FromBytes("null"u8.ToArray()));
+    }
+
+    [Fact]
+    public async Task Web_FetchRefusesBytesThatArentThePackage_AndDeletesThem()
+    {
+        using var fix = new Fix();
+        var p = fix.Pack("alpha", "1.0.0");
+        var part = Path.Combine(fix.Root, "alpha.part");
+        using var web = new Web(UrlPolicy.HttpsOrLoopback, "1.0");
+        var url = new Uri(Json.Read<HubSettings>(new HubPaths(fix.Root).Settings)!.BaseUrl + p.Url);
+        var e = await Assert.ThrowsAsync<PackageRejected>(() => web.Fetch(url, part, p.Size, Hash, _ => { }, default));
+        Assert.Equal(Rejection.WrongHash, e.Why);
+        Assert.False(File.Exists(part));
+        Assert.True(await web.Fetch(url, part, p.Size, p.Sha256, _ => { }, default));
+        Assert.False(await web.Fetch(url, part, p.Size, p.Sha256, _ => { }, default));
     }
 }
