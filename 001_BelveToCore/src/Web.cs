@@ -21,7 +21,7 @@ public sealed class Web : IDisposable
 
     public UrlPolicy Policy { get; }
     public BandwidthLimit Limit { get; } = new();
-    public TimeSpan RetryDelay { get; set; } = TimeSpan.FromSeconds(1);
+    public TimeSpan RetryDelay { get; } = TimeSpan.FromSeconds(1);
 
     /// <param name="version">The launcher's version, sent in the User-Agent.</param>
     public Web(UrlPolicy policy, string version)

@@ -295,7 +295,6 @@ public partial class Control : CanvasItem
         ThemeItem("constant", name, themeType) is int i ? i : Theme.DefaultConstant(GodotClass, name);
 
     internal int FontSize() => ThemeItem("font_size", "font_size", null) is int s ? s : DefaultFontSize();
-    internal Font FontOf() => ThemeItem("font", "font", null) as Font ?? ThemeDB.FallbackFont;
     internal StyleBox Style(string name) => ThemeItem("stylebox", name, null) as StyleBox;
     internal Texture2D IconOf(string name) => ThemeItem("icon", name, null) as Texture2D;
 

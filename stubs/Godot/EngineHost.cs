@@ -24,8 +24,6 @@ public static class EngineHost
 
     /// <summary>What OS.GetCmdlineUserArgs answers (Godot's arguments after "--").</summary>
     public static string[] UserArgs { get; set; } = [];
-    /// <summary>The folder res:// names; null finds it from the current folder upward.</summary>
-    public static string ProjectDir { get; set; }
     /// <summary>Every exception a callback threw, in order.</summary>
     public static List<string> Errors { get; } = new();
     public static SceneTree Tree { get; private set; }

@@ -20,13 +20,12 @@ public static class ProjectSettings
     private static Dictionary<string, Variant> _settings;
     private static string _dir;
 
-    /// <summary>The project folder: the start program's choice, else found upward from the current
-    /// folder or the program's, as a folder holding project.godot or 002_BelveTo/project.godot.</summary>
+    /// <summary>The project folder, found upward from the current folder or the program's, as a
+    /// folder holding project.godot or 002_BelveTo/project.godot.</summary>
     internal static string Dir
     {
         get
         {
-            if (EngineHost.ProjectDir is { } set) return set;
             if (_dir is not null) return _dir;
             foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
                 for (var d = new DirectoryInfo(start); d is not null; d = d.Parent)
@@ -38,7 +37,7 @@ public static class ProjectSettings
 
     public static Variant GetSetting(string name, Variant defaultValue = default)
     {
-        if (_settings is null || EngineHost.ProjectDir is not null && _dir != EngineHost.ProjectDir) Read();
+        if (_settings is null) Read();
         return _settings.TryGetValue(name, out Variant v) ? v : defaultValue;
     }
 
@@ -46,7 +45,6 @@ public static class ProjectSettings
     {
         _settings = new();
         string file = Path.Combine(Dir, "project.godot"), section = "";
-        _dir = Dir;
         if (!File.Exists(file)) return;
         foreach (string raw in File.ReadAllLines(file))
         {

@@ -40,7 +40,6 @@ sealed class Fix : IDisposable
     {
         var hub = new HubService(new HubPaths(Root), Keys, UrlPolicy.HttpsOrLoopback, new Uri("https://catalog.example/"),
             Log.Enqueue, new Shortcuts(Path.Combine(Root, "menu"), Path.Combine(Root, "desktop")), "1.0");
-        hub.Web.RetryDelay = TimeSpan.FromMilliseconds(20);
         _hubs.Add(hub);
         return hub;
     }
