@@ -374,7 +374,7 @@ public sealed partial class Installer
                     Keep(a, pOutgoing);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-            { _log(a.Name + ": " + e.Message); }   // the next start tries the mending again
+            { _log(a.Name + ": " + e.Message); continue; }   // the next start tries the mending again
 
             // Worked out after the mending above, so it sees a folder Keep has just moved.
             bool haveFallback = a.Previous is not null && Directory.Exists(a.PreviousFolder);
@@ -393,16 +393,19 @@ public sealed partial class Installer
                 _registry.Remove(a.Id);
                 removed.Add(a.Name);
             }
-            else if (a.Previous is not null && !haveFallback)
+            else if (a.Previous is not null && !haveFallback && !Directory.Exists(Tag(a, a.Previous)))
                 _registry.Change(() => a.Previous = null);
         }
 
-        // Whatever is left in staging is cleared, in every library folder and the default one.
+        // Whatever is left in staging is cleared, in every library folder and the default one,
+        // except a recorded version that couldn't be moved out yet: the next start tries again.
+        var waiting = _registry.All.SelectMany(a => new[] { a.Current, a.Previous }.OfType<InstalledVersion>()
+            .Select(v => Tag(a, v))).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var root in _registry.All.Select(a => a.Root)
             .Append(appsRoot).Distinct(StringComparer.OrdinalIgnoreCase))
             if (Directory.Exists(Path.Combine(root, ".staging")))
                 foreach (var d in Directory.GetDirectories(Path.Combine(root, ".staging")))
-                    Discard(d);
+                    if (!waiting.Contains(d)) Discard(d);
         return removed;
     }
 

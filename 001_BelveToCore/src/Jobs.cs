@@ -329,6 +329,8 @@ public sealed class JobQueue : IDisposable
                 // The event gets a copy, raised on the worker's thread.
                 if (failed) Failed?.Invoke(job.Copy());
             }
+            // This run's token source goes with it; the next run of the job makes a new one.
+            finally { lock (_jobs) { job.Stop?.Dispose(); job.Stop = null; } }
         }
     }
 

@@ -47,13 +47,17 @@ public sealed class Runner {
         // the application's own updater after a version change. Any process
         // running *this* app's executable inside *this* app's folder counts:
         // it is ours, wherever it was started.
-        foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(a.Current.Exe))) {
-            // Each process object from the scan is disposed, whether or not it matches.
+        var scan = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(a.Current.Exe));
+        foreach (var p in scan) {
+            // Each process object from the scan is disposed, whether or not it matches, and a match
+            // disposes the ones not reached yet.
             using (p) {
                 try {
                     var path = p.MainModule?.FileName;
-                    if (path is not null && SafePath.IsInside(path, a.Folder))
+                    if (path is not null && SafePath.IsInside(path, a.Folder)) {
+                        foreach (var rest in scan) rest.Dispose();
                         return true;
+                    }
                 } catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) {
                     // One we may not inspect is somebody else's — leave it.
                 }

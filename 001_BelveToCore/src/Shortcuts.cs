@@ -81,6 +81,8 @@ public sealed class Shortcuts {
         File.Exists(file) && Target(file) is { Length: > 0 } t && SafePath.IsInside(t, a.Folder);
 
     private static void Make(string file, InstalledApp a) {
+        // A file of the same name that doesn't point into the app is someone else's: left as it is.
+        if (File.Exists(file) && !IsOurs(file, a)) return;
         // The folder may not exist on first use, and creating it changes nothing when it already
         // does.
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);

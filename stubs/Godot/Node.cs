@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Godot engine: Node and the scene tree. AddChild into a node that is in the tree
  * runs _EnterTree (parent first) and then _Ready (children first, once in a node's life), as Godot
- * does; RemoveChild runs _ExitTree (children first) and TreeExiting. Processing and _Input switch
+ * does, with TreeEntered; RemoveChild runs _ExitTree (children first) and TreeExiting. Processing and _Input switch
  * on by themselves at the first _Ready when a node overrides them. QueueFree and timers are kept
  * by the tree and settled by the frame loop in EngineHost.
  */
@@ -36,6 +36,7 @@ public partial class Node : GodotObject
     public virtual void _Process(double delta) { }
     public virtual void _Input(InputEvent @event) { }
 
+    public event Action TreeEntered { add => Connect("tree_entered", value); remove => Disconnect("tree_entered", value); }
     public event Action TreeExiting { add => Connect("tree_exiting", value); remove => Disconnect("tree_exiting", value); }
 
     public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
@@ -153,6 +154,7 @@ public partial class Node : GodotObject
     {
         Tree = tree;
         EngineHost.Guard(_EnterTree);
+        Fire("tree_entered");
         foreach (Node k in _kids.ToList()) if (k.Parent == this) k.EnterTree(tree);
     }
 

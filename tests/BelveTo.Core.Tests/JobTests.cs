@@ -200,20 +200,28 @@ public class JobTests
     public async Task Start_MendsAnInterruptedUpdate_AndForgetsALostApp()
     {
         using var f = new Fix();
-        var hub = await f.Installed(("alpha", 0), ("beta", 0));
-        var alpha = hub.Registry.Find("alpha")!;
+        var hub = await f.Installed(("alpha", 0), ("beta", 0), ("gamma", 0));
+        var (alpha, gamma) = (hub.Registry.Find("alpha")!, hub.Registry.Find("gamma")!);
         hub.Dispose();
         // An update cut off right after the old folder was set aside: only its tagged copy is left.
         Directory.CreateDirectory(Path.Combine(hub.AppsRoot, ".staging"));
         Directory.Move(alpha.Folder, Path.Combine(hub.AppsRoot, ".staging", $"alpha.old.{alpha.Current.InstalledAt.Ticks}"));
         // And one whose files are gone, with nothing to go back to.
         Directory.Delete(Path.Combine(hub.AppsRoot, "beta"), true);
+        // And one whose tagged copy can't be moved back, a file being in its place: kept for the next start.
+        var aside = Path.Combine(hub.AppsRoot, ".staging", $"gamma.old.{gamma.Current.InstalledAt.Ticks}");
+        Directory.Move(gamma.Folder, aside);
+        File.WriteAllText(gamma.Folder, "in the way");
 
         var again = f.Open();
         Assert.True(File.Exists(Path.Combine(again.AppsRoot, "alpha", "app.exe")));
         Assert.Equal("1.0.0", again.Registry.Find("alpha")?.Current.Version);
         Assert.Equal(["App beta"], again.Forgotten);
         Assert.Null(new Registry(again.Paths.Installed).Find("beta"));
+        Assert.Equal([aside], Directory.GetDirectories(Path.Combine(again.AppsRoot, ".staging")));
+        again.Dispose();
+        File.Delete(gamma.Folder);
+        Assert.True(File.Exists(f.Open().Registry.Find("gamma")!.ExePath));
         Assert.Empty(Directory.GetDirectories(Path.Combine(again.AppsRoot, ".staging")));
     }
 

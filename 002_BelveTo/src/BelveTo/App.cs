@@ -234,6 +234,7 @@ public partial class App : Node
         // Once the channel change completes, any trouble replaces the confirmation. Only "beta"
         // gets the wider wording, and every other channel gets the finished-only message.
         await Hub.SetChannel(channel);
+        if (_leaving) return;
         if (Hub.Trouble is { } problem) Toast(problem, seconds: 9);
         else Toast(channel == "beta" ? "The gallery now also shows apps that aren't finished."
             : "The gallery now shows finished apps only.", seconds: 4.5);
@@ -447,10 +448,9 @@ public partial class App : Node
     public async void Cancel(string id)
     {
         // The name and activity are read before cancelling, while the job can still be looked up.
-        // Only an active job gets the "Stopped fetching" toast.
+        // Only an active job that was cancelled gets the "Stopped fetching" toast.
         string name = Hub.Queue.Find(id)?.Name; bool active = Hub.Queue.Find(id)?.Active == true;
-        await Off(() => Hub.Cancel(id));
-        if (active) Toast("Stopped fetching " + name + ".", seconds: 4.5);
+        if (await Off(() => Hub.Cancel(id)) && active) Toast("Stopped fetching " + name + ".", seconds: 4.5);
     }
 
     /// <summary>Runs work off the window thread and reports what went wrong in words

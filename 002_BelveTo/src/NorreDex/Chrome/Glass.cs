@@ -76,7 +76,8 @@ public static class Glass
             DwmSetWindowAttribute(h, 20, ref useDark, sizeof(int));
             int corners = round ? 2 : 1; // 2 = DWMWCP_ROUND, 1 = DWMWCP_DONOTROUND
             DwmSetWindowAttribute(h, 33, ref corners, sizeof(int));
-            int noBorder = 1; DwmSetWindowAttribute(h, 38, ref noBorder, sizeof(int));
+            int noBorder = unchecked((int)0xFFFFFFFE); // 34 = DWMWA_BORDER_COLOR, DWMWA_COLOR_NONE
+            DwmSetWindowAttribute(h, 34, ref noBorder, sizeof(int));
 
             // Only the gradient value depends on dark; the policy is copied into unmanaged memory
             // because the native call takes it through a pointer.

@@ -1,7 +1,7 @@
 /*
  * Draws its symbol with vector lines in _Draw instead of icons. The constructor sets size and flat
  * style, then calls Restyle to install stylebox overrides built by UiLook.Box, and subscribes
- * Restyle to UiLook.Changed until the node leaves the tree. Hover changes and RestoredGlyph only
+ * Restyle to UiLook.Changed while the node is in the tree. Hover changes and RestoredGlyph only
  * queue a redraw, so _Draw reads hover state, UiLook.Text and UiLook.Pixel afresh on each paint.
  */
 using Godot;
@@ -56,8 +56,8 @@ public partial class WindowButton : Button
         };
         MouseEntered += QueueRedraw;
         MouseExited += QueueRedraw;
-        UiLook.Changed += Restyle;
-        // Stops later look changes from restyling a button that has left the tree.
+        // Look changes restyle the button only while it is in the tree; coming back catches up.
+        TreeEntered += () => { UiLook.Changed += Restyle; Restyle(); };
         TreeExiting += () => UiLook.Changed -= Restyle;
     }
 
