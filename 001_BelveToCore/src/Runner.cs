@@ -49,8 +49,8 @@ public sealed class Runner {
         // it is ours, wherever it was started.
         var scan = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(a.Current.Exe));
         foreach (var p in scan) {
-            // Each process object from the scan is disposed, whether or not it matches, and a match
-            // disposes the ones not reached yet.
+            // Each process object from the scan is disposed, whether or not it matches; a match
+            // disposes the rest of the scan as well.
             using (p) {
                 try {
                     var path = p.MainModule?.FileName;
