@@ -2,8 +2,8 @@
  * Stand-in for the Godot engine: Node and the scene tree. AddChild into a node that is in the tree
  * runs _EnterTree (parent first) and then _Ready (children first, once in a node's life), as Godot
  * does, with TreeEntered; RemoveChild runs _ExitTree (children first) and TreeExiting. Processing
- * and _Input switch on by themselves at the first _Ready when a node overrides them. QueueFree and timers are kept
- * by the tree and settled by the frame loop in EngineHost.
+ * and _Input switch on by themselves at the first _Ready when a node overrides them. QueueFree and
+ * timers are kept by the tree and settled by the frame loop in EngineHost.
  */
 using System;
 using System.Collections.Generic;
