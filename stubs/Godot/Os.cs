@@ -21,7 +21,7 @@ public static class ProjectSettings
     private static string _dir;
 
     /// <summary>The project folder, found upward from the current folder or the program's, as a
-    /// folder holding project.godot or 002_BelveTo/project.godot.</summary>
+    /// folder holding project.godot or BelveTo/project.godot.</summary>
     internal static string Dir
     {
         get
@@ -29,7 +29,7 @@ public static class ProjectSettings
             if (_dir is not null) return _dir;
             foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
                 for (var d = new DirectoryInfo(start); d is not null; d = d.Parent)
-                    foreach (string here in new[] { d.FullName, Path.Combine(d.FullName, "002_BelveTo") })
+                    foreach (string here in new[] { d.FullName, Path.Combine(d.FullName, "BelveTo") })
                         if (File.Exists(Path.Combine(here, "project.godot"))) return _dir = here;
             return _dir = Directory.GetCurrentDirectory();
         }
