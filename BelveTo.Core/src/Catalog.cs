@@ -265,7 +265,7 @@ public sealed class CatalogStore(HubPaths paths, Web web, KeyRing keys, Uri base
             {
                 // Limits of 8 MiB for the catalog and 4 KiB for the signature bound what is read
                 // into memory.
-                json = await _web.Bytes(url, 8 * 1024 * 1024, reject404: true, stop).ConfigureAwait(false);
+                json = await _web.Bytes(url, SignedCatalog.MaxBytes, reject404: true, stop).ConfigureAwait(false);
                 sig = await _web.Bytes(sigUrl, 4 * 1024, reject404: true, stop).ConfigureAwait(false);
             }
             catch (HttpRequestException e) { throw new IOException("The server can't be reached.", e); }

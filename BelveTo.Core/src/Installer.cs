@@ -52,19 +52,19 @@ public sealed partial class Installer
     public void CheckSpace(CatalogApp app, string appsRoot, string downloads, long alreadyDownloaded)
     {
         var p = app.Package;
-        var plan = RootFor(app.Id, appsRoot);
+        var root = RootFor(app.Id, appsRoot);
         // Only what is still to come counts: a 500 MB package with 200 MB already downloaded needs
         // 300 MB more. The Max keeps a larger partial file from giving a negative need.
         long needed = Math.Max(0, p.Size - alreadyDownloaded);
 
         // Drive roots are compared ignoring case. On one drive, the rest of the download, the
         // unpacked files and the 200 MB spare must all fit together.
-        if (Same(Path.GetPathRoot(Path.GetFullPath(plan)), Path.GetPathRoot(Path.GetFullPath(downloads))))
-        { Need(plan, needed + p.InstalledSize); return; }
+        if (Same(Path.GetPathRoot(Path.GetFullPath(root)), Path.GetPathRoot(Path.GetFullPath(downloads))))
+        { Need(root, needed + p.InstalledSize); return; }
 
         // On separate drives each drive is checked on its own, and each check adds the spare
         // again.
-        Need(plan, p.InstalledSize);           // extracted alongside, then moved
+        Need(root, p.InstalledSize);           // extracted alongside, then moved
         Need(downloads, needed);               // the download waits first
         return;
 
@@ -158,12 +158,12 @@ public sealed partial class Installer
             // Putting the same version back again keeps the one behind it: the rollback would
             // go to exactly what is being replaced. A version that has not yet proved itself
             // is not kept either: the one before it stays the rollback target.
-            var settingAside = existing.Current.Version == app.Version ||
+            var keepPrevious = existing.Current.Version == app.Version ||
                 (existing.Previous is not null && !existing.Current.Proven);
             // Current 1.2 proven over 1.1, installing 1.3: Previous becomes 1.2. Current 1.2 not
             // proven over 1.1: Previous stays 1.1 and 1.2's folder is discarded. Putting 1.2 over
             // 1.2: Previous stays 1.1.
-            record.Previous = settingAside ? existing.Previous : existing.Current;
+            record.Previous = keepPrevious ? existing.Previous : existing.Current;
 
             // If the app is running, this throws before anything outside staging has changed.
             var outgoing = SetAside(existing);
@@ -181,7 +181,7 @@ public sealed partial class Installer
             _registry.Put(record);
             // If the process stops here, the registry names the new version. The set-aside folder
             // then matches Previous, and Mend keeps it.
-            if (settingAside) Discard(outgoing); else Keep(record, outgoing);
+            if (keepPrevious) Discard(outgoing); else Keep(record, outgoing);
             return record;
         }
         finally { Discard(staging); }
@@ -353,9 +353,9 @@ public sealed partial class Installer
             {
                 // Both names are worked out from the record as saved, which matches what SetAside
                 // used before the interruption.
-                var vOutgoing = Tag(a, a.Current);
-                var pOutgoing = a.Previous is null ? null : Tag(a, a.Previous);
-                if (Directory.Exists(vOutgoing))
+                var currentAside = Tag(a, a.Current);
+                var previousAside = a.Previous is null ? null : Tag(a, a.Previous);
+                if (Directory.Exists(currentAside))
                 {
                     if (Directory.Exists(a.Folder))
                     {
@@ -367,11 +367,11 @@ public sealed partial class Installer
                             ? a.PreviousFolder
                             : Path.Combine(a.Root, ".staging", $"{a.Id}.gone.{Guid.NewGuid():N}"));
                     }
-                    Move(vOutgoing, a.Folder);
+                    Move(currentAside, a.Folder);
                     _log(a.Name + ": put back after an interrupted update");
                 }
-                else if (pOutgoing is not null && Directory.Exists(pOutgoing))
-                    Keep(a, pOutgoing);
+                else if (previousAside is not null && Directory.Exists(previousAside))
+                    Keep(a, previousAside);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             { _log(a.Name + ": " + e.Message); continue; }   // the next start tries the mending again

@@ -89,7 +89,7 @@ public sealed class JobQueue : IDisposable
 {
     public delegate Task Work(Job job, CatalogApp app, CancellationToken stop);
 
-    private readonly Work _do;
+    private readonly Work _work;
     private readonly Action<string> _log;
     /// <summary>
     /// Called after each change, always outside the lock.
@@ -112,7 +112,7 @@ public sealed class JobQueue : IDisposable
 
     public JobQueue(Work work, Action changed, Action<string> log)
     {
-        _do = work;
+        _work = work;
         _changed = changed;
         _log = log;
         // The worker starts here and runs until Dispose.
@@ -297,7 +297,7 @@ public sealed class JobQueue : IDisposable
             {
                 // Awaited outside the lock, so Pause, Cancel and the progress calls can take it
                 // meanwhile.
-                await _do(job, job.App, stop).ConfigureAwait(false);
+                await _work(job, job.App, stop).ConfigureAwait(false);
                 lock (_jobs) { job.State = JobState.Done; job.Done = job.Total; }
                 _changed();
                 Finished?.Invoke(job.Copy());

@@ -29,7 +29,7 @@ public sealed class PackageRejected : Exception
 }
 
 /// <summary>
-/// This PC's copy of the hub's public keys (§18.4). The catalog may name a key; this holds the
+/// This PC's copy of the hub's public keys. The catalog may name a key; this holds the
 /// base64 of its 32 raw bytes, compiled into the executable — never placed where a folder
 /// replacement could reach it. Several at once, so a key can be retired without stranding the PCs
 /// that already have the next one.
@@ -61,7 +61,7 @@ public sealed class KeyRing
 }
 
 /// <summary>
-/// Ed25519 through BouncyCastle (§17 E, §18.3): .NET 8 has no Ed25519 of its own.
+/// Ed25519 through BouncyCastle: .NET 8 has no Ed25519 of its own.
 /// </summary>
 public static class Ed25519Keys
 {

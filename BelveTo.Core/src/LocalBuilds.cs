@@ -96,15 +96,15 @@ public sealed class LocalBuilds
 
         // A fingerprint that follows what is actually there, so an upgrade is seen when its files
         // are written rather than only when the folder is named fresh.
-        var signature = new StringBuilder(Encoding.UTF8.GetString(catalog.ToBytes()));
+        var fingerprint = new StringBuilder(Encoding.UTF8.GetString(catalog.ToBytes()));
         // Each export adds one line, as id|exe|size|ticks for Ready or id|reason for Missing. A
-        // rewritten .exe therefore changes the signature through its size or its write time.
-        foreach (var (export, build) in me.Ready) signature.Append($"\n{export}|{build.Exe}|{build.Size}|{build.Built.Ticks}");
-        foreach (var (export, why) in me.Missing) signature.Append($"\n{export}|{why}");
+        // rewritten .exe therefore changes the fingerprint through its size or its write time.
+        foreach (var (export, build) in me.Ready) fingerprint.Append($"\n{export}|{build.Exe}|{build.Size}|{build.Built.Ticks}");
+        foreach (var (export, why) in me.Missing) fingerprint.Append($"\n{export}|{why}");
         // The first 15 hex digits of the SHA-256 carry at most 60 bits, so the value always fits a
         // positive long. OR-ing in 1 makes the serial odd and never zero; for example, fifteen
         // zero digits give a serial of 1.
-        catalog.Serial = Convert.ToInt64(Package.HashBytes(Encoding.UTF8.GetBytes(signature.ToString()))[..15], 16) | 1;
+        catalog.Serial = Convert.ToInt64(Package.HashBytes(Encoding.UTF8.GetBytes(fingerprint.ToString()))[..15], 16) | 1;
         catalog.Issued = DateTime.UtcNow;
         return me;
     }
@@ -155,11 +155,11 @@ public sealed class LocalBuilds
         // rooted.
         var build = Path.GetFullPath(Path.Combine(folder, f.BuildFolder
             ?? (hub.Exports is null ? "." : Path.Combine(builds, hub.Exports, id))));
-        var ready = Program(build, f.Exe, out var why);
+        var exe = Program(build, f.Exe, out var why);
         // The Ready entry's Size sums every file under the build folder. It recurses into
         // subfolders but skips reparse points and anything it cannot read.
-        if (ready is not null)
-            Ready[id] = new LocalBuild { Exe = ready, Folder = build, Built = File.GetLastWriteTimeUtc(ready), Size = new DirectoryInfo(build).EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint }).Sum(x => x.Length) };
+        if (exe is not null)
+            Ready[id] = new LocalBuild { Exe = exe, Folder = build, Built = File.GetLastWriteTimeUtc(exe), Size = new DirectoryInfo(build).EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint }).Sum(x => x.Length) };
         else if (app.Distribution != "external" || f.ComingSoon)
             // Nothing there: shown so the view can explain.
             Missing[id] = why!;
@@ -216,8 +216,8 @@ public sealed class LocalBuilds
         if (name is null) return null;
         var file = new FileInfo(Path.GetFullPath(Path.Combine(folder, name)));
         // A missing file, an empty file or a file over 64 MiB gives null.
-        if (!file.Exists || file.Length is > 64L * 1024 * 1024 or 0) return null;
-        var media = new MediaRef
+        if (!file.Exists || file.Length is > CatalogRules.MaxMediaSize or 0) return null;
+        return new MediaRef
         {
             Local = file.FullName,
             Url = file.Name,
@@ -225,6 +225,5 @@ public sealed class LocalBuilds
             Size = file.Length,
             Kind = file.Extension.Equals(".ogv", StringComparison.OrdinalIgnoreCase) ? "video" : "image",
         };
-        return media;
     }
 }

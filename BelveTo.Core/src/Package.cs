@@ -33,7 +33,7 @@ public static class Package
     /// <summary>
     /// Read buffer size for hashing a download, also used as the FileStream buffer.
     /// </summary>
-    private const int Buffer = 1024 * 1024;
+    private const int BufferSize = 1024 * 1024;
     /// <summary>
     /// An archive with more entries than this is refused before any name is examined.
     /// </summary>
@@ -48,7 +48,7 @@ public static class Package
         // Open once and verify the SAME stream that will be unpacked — a process that replaces the
         // file after Verify but before Extract must not get half-trusted content through.
         // The caller disposes the stream.
-        var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, Buffer, FileOptions.SequentialScan);
+        var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, FileOptions.SequentialScan);
         // On any failure, including cancellation during hashing, the stream is disposed before the
         // exception goes on. On success, ownership of the open stream passes to the caller.
         try
@@ -75,7 +75,7 @@ public static class Package
         using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         // The pooled buffer may be larger than requested and all of it is used per read. It is
         // returned to the pool even when hashing throws.
-        var buf = ArrayPool<byte>.Shared.Rent(Buffer);
+        var buf = ArrayPool<byte>.Shared.Rent(BufferSize);
         try
         {
             long done = 0;
@@ -121,7 +121,7 @@ public static class Package
         if (Directory.Exists(folder) && Directory.EnumerateFileSystemEntries(folder).Any())
             throw new IOException($"{folder} isn't empty.");
         // The catalog's statement is capped, so a huge statement cannot read as room enough.
-        var budget = Math.Min(expect.InstalledSize, 42949672960L);
+        var budget = Math.Min(expect.InstalledSize, CatalogRules.MaxInstalledSize);
         try
         {
         using var archive = new ZipArchive(zip, ZipArchiveMode.Read, leaveOpen: true);

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace BelveTo.Core;
 
 /// <summary>
-/// SemVer 2.0.0 to spec (§17 D): pre-release ordering, numeric vs text identifiers.
+/// SemVer 2.0.0 to spec: pre-release ordering, numeric vs text identifiers.
 /// </summary>
 public sealed partial class SemVer : IComparable<SemVer>
 {

@@ -49,7 +49,7 @@ namespace NorreDex.Chrome
             Material = _mat;
             // The time starts at a random point between 0 and 1000, so separate instances begin at
             // different places in the shader's time.
-            _t = (float)GD.Randf() * 1000f;
+            _t = GD.Randf() * 1000f;
 
             // The size uniform is sent only when the rect resizes; it is not set at construction.
             Resized += () => _mat.SetShaderParameter("size", Size);

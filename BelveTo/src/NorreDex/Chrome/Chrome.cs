@@ -229,19 +229,17 @@ public partial class SideRow : Button
 		if (_badge.Length > 0)
 		{
 			var badgeFont = UiLook.Body(500);
-			var badgeWidth = badgeFont.GetStringSize(_badge, fontSize: 11,
-				justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound).X;
+			var badgeWidth = badgeFont.GetStringSize(_badge, fontSize: 11).X;
 			// The badge is right-aligned against that edge and sits one pixel above the label's
 			// baseline.
 			DrawString(badgeFont, new Vector2(textWidth - badgeWidth, baseline - 1), _badge, fontSize: 11,
-				modulate: UiLook.Muted, justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound);
+				modulate: UiLook.Muted);
 			// The label gives up the badge width plus an 8-pixel gap. For example, a 200-wide row
 			// with a 20-wide badge goes from 190 to 162.
 			textWidth -= badgeWidth + 8;
 		}
 		// The label starts at x = 38, after the glyph, and its width is limited to the space left,
 		// which is 124 in the example above.
-		DrawString(font, new Vector2(38, baseline), _text, width: textWidth - 38, fontSize: 13, modulate: UiLook.Text,
-				justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound);
+		DrawString(font, new Vector2(38, baseline), _text, width: textWidth - 38, fontSize: 13, modulate: UiLook.Text);
 	}
 }

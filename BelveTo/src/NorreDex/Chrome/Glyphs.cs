@@ -66,27 +66,28 @@ public static class Glyphs
                 // a1 is the outer arc's last point and a2 its first. The inner arc is built to
                 // join them, so the polyline closes back at cres[0].
                 Vector2 a1 = cres[^1], a2 = cres[0];
-                Vector2 pm = (a1 + a2) / 2f;
-                float ch2 = a1.DistanceTo(a2) / 2f;
-                // out0 points from c toward the middle of the gap. cc sits beyond the chord
-                // midpoint by 0.35 of the half-chord. Traced: the half-chord is 0.78s·sin(0.28π) ≈
-                // 0.60s and the chord lies ≈ 0.50s from c, so cc is ≈ 0.71s from c and rr ≈ 0.64s.
-                Vector2 out0 = (pm - c).Normalized();
-                Vector2 cc = pm + out0 * ch2 * 0.35f;
-                // cc lies on the chord's perpendicular bisector, so this one radius passes through
-                // both a1 and a2.
-                float rr = cc.DistanceTo(a1);
-                float start = (a1 - cc).Angle();
+                Vector2 chordMid = (a1 + a2) / 2f;
+                float halfChord = a1.DistanceTo(a2) / 2f;
+                // out0 points from c toward the middle of the gap. innerCentre sits beyond the
+                // chord midpoint by 0.35 of the half-chord. Traced: the half-chord is
+                // 0.78s·sin(0.28π) ≈ 0.60s and the chord lies ≈ 0.50s from c, so innerCentre is
+                // ≈ 0.71s from c and innerRadius ≈ 0.64s.
+                Vector2 out0 = (chordMid - c).Normalized();
+                Vector2 innerCentre = chordMid + out0 * halfChord * 0.35f;
+                // innerCentre lies on the chord's perpendicular bisector, so this one radius passes
+                // through both a1 and a2.
+                float innerRadius = innerCentre.DistanceTo(a1);
+                float start = (a1 - innerCentre).Angle();
                 // This is the sweep from a1 to a2, wrapped into [-τ, 0).
-                float go = Mathf.Wrap((a2 - cc).Angle() - start, -Mathf.Tau, 0);
+                float sweep = Mathf.Wrap((a2 - innerCentre).Angle() - start, -Mathf.Tau, 0);
                 // If the middle of that sweep faces out0, the arc would bulge outward across the
                 // gap. A full turn is then added so the arc goes the other way round and curves
                 // back toward c, which cuts the crescent's hollow.
-                if (Mathf.Cos(start + go / 2f - out0.Angle()) > 0) go += Mathf.Tau;
+                if (Mathf.Cos(start + sweep / 2f - out0.Angle()) > 0) sweep += Mathf.Tau;
                 // The loop starts at 1 because a1 is already the list's last point. i = 16 lands
                 // on a2 and closes the shape.
                 for (int i = 1; i <= 16; i++)
-                    cres.Add(cc + Vector2.Right.Rotated(start + go * i / 16f) * rr);
+                    cres.Add(innerCentre + Vector2.Right.Rotated(start + sweep * i / 16f) * innerRadius);
                 ci.DrawPolyline(cres.ToArray(), col, w, true);
                 break;
 
@@ -160,19 +161,19 @@ public static class Glyphs
                 break;
 
             case G.Repeat:
-                // The second pass mirrors the first through c. end = -1 negates every offset,
+                // The second pass mirrors the first through c. sign = -1 negates every offset,
                 // which turns the upper rightward path into the lower leftward one.
-                foreach (float end in new[] { 1f, -1f })
+                foreach (float sign in new[] { 1f, -1f })
                 {
-                    // This local helper captures end for the current pass: P(x, y) = c + (x,
-                    // y)·s·end.
-                    Vector2 P(float x, float y) => c + new Vector2(x, y) * s * end;
+                    // This local helper captures sign for the current pass: P(x, y) = c + (x,
+                    // y)·s·sign.
+                    Vector2 P(float x, float y) => c + new Vector2(x, y) * s * sign;
                     ci.DrawPolyline(new[] {
                         P(-0.8f, 0.05f), P(-0.8f, -0.2f), P(-0.6f, -0.45f), P(0.75f, -0.45f)
                     }, col, w, true);
-                    // When end is -1 the tip is mirrored, so the head also turns by π to point
+                    // When sign is -1 the tip is mirrored, so the head also turns by π to point
                     // left.
-                    Head(ci, P(0.8f, -0.45f), end > 0 ? 0f : Mathf.Pi, s * 0.38f, col, w);
+                    Head(ci, P(0.8f, -0.45f), sign > 0 ? 0f : Mathf.Pi, s * 0.38f, col, w);
                 }
                 break;
 
@@ -218,8 +219,8 @@ public static class Glyphs
                 // This is a 2×2 grid of outlined cells, each 0.74s at a 0.9s pitch. That leaves
                 // 0.16s gaps and spans -0.82s to 0.82s on both axes.
                 for (int r = 0; r < 2; r++)
-                    for (int cIdx = 0; cIdx < 2; cIdx++)
-                        RoundedOutline(ci, new Rect2(c + new Vector2(-s * 0.82f + cIdx * s * 0.9f,
+                    for (int column = 0; column < 2; column++)
+                        RoundedOutline(ci, new Rect2(c + new Vector2(-s * 0.82f + column * s * 0.9f,
                             -s * 0.82f + r * s * 0.9f), new Vector2(s * 0.74f, s * 0.74f)), col, w, s * 0.14f);
                 break;
 
@@ -270,8 +271,8 @@ public static class Glyphs
                 // This is a 3×3 grid of filled cells, each 0.42s at a 0.58s pitch, spanning -0.8s
                 // to 0.78s on each axis.
                 for (int r = 0; r < 3; r++)
-                    for (int cIdx = 0; cIdx < 3; cIdx++)
-                        Rounded(ci, new Rect2(c + new Vector2(-s * 0.8f + cIdx * s * 0.58f,
+                    for (int column = 0; column < 3; column++)
+                        Rounded(ci, new Rect2(c + new Vector2(-s * 0.8f + column * s * 0.58f,
                             -s * 0.8f + r * s * 0.58f), new Vector2(s * 0.42f, s * 0.42f)), col, s * 0.08f);
                 break;
 
@@ -444,19 +445,19 @@ public static class Glyphs
 
             case G.Gear:
             {
-                // Each of the 8 teeth adds four points: two on radius 0.62s at ±0.32·half (±14.4°)
-                // and two on radius 0.85s at ±0.18·half (±8.1°), where half is τ/8. Joining
+                // Each of the 8 teeth adds four points: two on radius 0.62s at ±0.32·pitch (±14.4°)
+                // and two on radius 0.85s at ±0.18·pitch (±8.1°), where pitch is τ/8. Joining
                 // consecutive points tapers each tooth, and the extra slot repeats pts[0] to close
                 // the ring.
                 int n = 8;
                 var pts = new Vector2[n * 4 + 1];
                 for (int i = 0; i < n; i++)
                 {
-                    float a = i * Mathf.Tau / n, half = Mathf.Tau / n;
-                    pts[i * 4] = c + Vector2.Right.Rotated(a - half * 0.32f) * s * 0.62f;
-                    pts[i * 4 + 1] = c + Vector2.Right.Rotated(a - half * 0.18f) * s * 0.85f;
-                    pts[i * 4 + 2] = c + Vector2.Right.Rotated(a + half * 0.18f) * s * 0.85f;
-                    pts[i * 4 + 3] = c + Vector2.Right.Rotated(a + half * 0.32f) * s * 0.62f;
+                    float a = i * Mathf.Tau / n, pitch = Mathf.Tau / n;
+                    pts[i * 4] = c + Vector2.Right.Rotated(a - pitch * 0.32f) * s * 0.62f;
+                    pts[i * 4 + 1] = c + Vector2.Right.Rotated(a - pitch * 0.18f) * s * 0.85f;
+                    pts[i * 4 + 2] = c + Vector2.Right.Rotated(a + pitch * 0.18f) * s * 0.85f;
+                    pts[i * 4 + 3] = c + Vector2.Right.Rotated(a + pitch * 0.32f) * s * 0.62f;
                 }
                 pts[^1] = pts[0];
                 ci.DrawPolyline(pts, col, w, true);
@@ -718,29 +719,29 @@ public static class Glyphs
     /// <summary>Points of a pointed-arch doorway: vertical sides, two arcs meeting at the top.</summary>
     public static Vector2[] Arch(Vector2 c, float width, float height, int seg = 10)
     {
-        // Each side arc has radius r and is centred at height half, at x = r for the left arc and
+        // Each side arc has radius r and is centred at height rise, at x = r for the left arc and
         // x = width - r for the right. Because r exceeds width/2, the two arcs meet at the top
         // centre.
         float r = width * 0.72f;
-        // half is the rise from the wall tops to the apex. For width 1, r = 0.72 and r - 0.5 =
-        // 0.22, so half = √(0.5184 - 0.0484) ≈ 0.686.
-        float half = Mathf.Sqrt(r * r - (r - width / 2) * (r - width / 2));
-        // o is the top-left corner of the box centred on c. The walls run from y = half down to
-        // height, so they are straight only while height exceeds half. For Door, half ≈ 0.80s of
+        // rise is the height from the wall tops to the apex. For width 1, r = 0.72 and r - 0.5 =
+        // 0.22, so rise = √(0.5184 - 0.0484) ≈ 0.686.
+        float rise = Mathf.Sqrt(r * r - (r - width / 2) * (r - width / 2));
+        // o is the top-left corner of the box centred on c. The walls run from y = rise down to
+        // height, so they are straight only while height exceeds rise. For Door, rise ≈ 0.80s of
         // the 1.5s height.
         Vector2 o = c - new Vector2(width, height) / 2;
         // a0 is the arc angle from a wall top to the apex; for width 1 it is asin(0.686/0.72) ≈
         // 1.26 rad.
-        float a0 = Mathf.Asin(half / r);
+        float a0 = Mathf.Asin(rise / r);
         var pts = new List<Vector2> { o + new Vector2(0, height) };
-        // For the left arc, i = 0 gives the wall top (0, half). i = seg gives the apex, since r -
+        // For the left arc, i = 0 gives the wall top (0, rise). i = seg gives the apex, since r -
         // r·cos a0 = width/2 and y = 0.
         for (int i = 0; i <= seg; i++)
-            pts.Add(o + new Vector2(r - Mathf.Cos(a0 * i / seg) * r, half - Mathf.Sin(a0 * i / seg) * r));
+            pts.Add(o + new Vector2(r - Mathf.Cos(a0 * i / seg) * r, rise - Mathf.Sin(a0 * i / seg) * r));
         // The right arc is mirrored and starts at seg - 1 so the apex is not added twice. It ends
-        // at the right wall top (width, half).
+        // at the right wall top (width, rise).
         for (int i = seg - 1; i >= 0; i--)
-            pts.Add(o + new Vector2(width - r + Mathf.Cos(a0 * i / seg) * r, half - Mathf.Sin(a0 * i / seg) * r));
+            pts.Add(o + new Vector2(width - r + Mathf.Cos(a0 * i / seg) * r, rise - Mathf.Sin(a0 * i / seg) * r));
         // The bottom-right corner comes next, then the first point to close the outline. seg = 10
         // yields 24 points, and seg must be at least 1 because the angles divide by it.
         pts.Add(o + new Vector2(width, height));
@@ -845,7 +846,7 @@ public static class Glyphs
     {
         // Each corner adds seg + 1 points. The straight edges come from joining the last point of
         // one corner to the first point of the next.
-        var pts = new System.Collections.Generic.List<Vector2>(4 * (seg + 1));
+        var pts = new List<Vector2>(4 * (seg + 1));
         // The corner centres are inset by rad. Their start angles of -π/2, 0, π/2 and π make each
         // corner sweep the outward quarter turn, in the order top-right, bottom-right,
         // bottom-left, top-left.

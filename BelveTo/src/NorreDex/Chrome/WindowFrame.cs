@@ -81,7 +81,7 @@ public partial class WindowFrame : Control
     private static GlyphButton Cap(Glyphs.G g, string tip, Action a)
     {
         var b = new GlyphButton(g, 40, 14f, tip) { Square = true, CustomMinimumSize = new Vector2(44, 32), MouseDefaultCursorShape = CursorShape.Arrow };
-        b.Pressed += () => a();
+        b.Pressed += a;
         return b;
     }
 
@@ -211,14 +211,14 @@ public partial class WindowFrame : Control
             };
             AddChild(c); _edges.Add(c);
         }
-        const int t = 5, co = 10;
-        Edge(LayoutPreset.LeftWide, DisplayServer.WindowResizeEdge.Left, CursorShape.Hsize, c => c.OffsetRight = t);
-        Edge(LayoutPreset.RightWide, DisplayServer.WindowResizeEdge.Right, CursorShape.Hsize, c => c.OffsetLeft = -t);
-        Edge(LayoutPreset.TopWide, DisplayServer.WindowResizeEdge.Top, CursorShape.Vsize, c => c.OffsetBottom = t);
-        Edge(LayoutPreset.BottomWide, DisplayServer.WindowResizeEdge.Bottom, CursorShape.Vsize, c => c.OffsetTop = -t);
-        Edge(LayoutPreset.TopLeft, DisplayServer.WindowResizeEdge.TopLeft, CursorShape.Fdiagsize, c => { c.OffsetRight = co; c.OffsetBottom = co; });
-        Edge(LayoutPreset.TopRight, DisplayServer.WindowResizeEdge.TopRight, CursorShape.Bdiagsize, c => { c.OffsetLeft = -co; c.OffsetBottom = co; });
-        Edge(LayoutPreset.BottomLeft, DisplayServer.WindowResizeEdge.BottomLeft, CursorShape.Bdiagsize, c => { c.OffsetRight = co; c.OffsetTop = -co; });
-        Edge(LayoutPreset.BottomRight, DisplayServer.WindowResizeEdge.BottomRight, CursorShape.Fdiagsize, c => { c.OffsetLeft = -co; c.OffsetTop = -co; });
+        const int strip = 5, corner = 10;
+        Edge(LayoutPreset.LeftWide, DisplayServer.WindowResizeEdge.Left, CursorShape.Hsize, c => c.OffsetRight = strip);
+        Edge(LayoutPreset.RightWide, DisplayServer.WindowResizeEdge.Right, CursorShape.Hsize, c => c.OffsetLeft = -strip);
+        Edge(LayoutPreset.TopWide, DisplayServer.WindowResizeEdge.Top, CursorShape.Vsize, c => c.OffsetBottom = strip);
+        Edge(LayoutPreset.BottomWide, DisplayServer.WindowResizeEdge.Bottom, CursorShape.Vsize, c => c.OffsetTop = -strip);
+        Edge(LayoutPreset.TopLeft, DisplayServer.WindowResizeEdge.TopLeft, CursorShape.Fdiagsize, c => { c.OffsetRight = corner; c.OffsetBottom = corner; });
+        Edge(LayoutPreset.TopRight, DisplayServer.WindowResizeEdge.TopRight, CursorShape.Bdiagsize, c => { c.OffsetLeft = -corner; c.OffsetBottom = corner; });
+        Edge(LayoutPreset.BottomLeft, DisplayServer.WindowResizeEdge.BottomLeft, CursorShape.Bdiagsize, c => { c.OffsetRight = corner; c.OffsetTop = -corner; });
+        Edge(LayoutPreset.BottomRight, DisplayServer.WindowResizeEdge.BottomRight, CursorShape.Fdiagsize, c => { c.OffsetLeft = -corner; c.OffsetTop = -corner; });
     }
 }

@@ -43,7 +43,7 @@ public partial class Doorway : Control
     float _life, _t;
     Vector2 _mouse = new(0.5f, 0.5f), _seen = new(0.5f, 0.5f);
     public bool Awake, Still;
-    NorreDex.Gallery.Doorway.Form _shape;
+    Form _shape;
     public float Life => _life;
 
     public enum Form
@@ -61,9 +61,8 @@ public partial class Doorway : Control
     {
         MouseFilter = MouseFilterEnum.Ignore;
         _shader ??= GD.Load<Shader>("res://addons/norredex/gallery/doorway.gdshader");
-        var m = new ShaderMaterial { Shader = _shader };
-        _mat = m;
-        Material = m;
+        _mat = new ShaderMaterial { Shader = _shader };
+        Material = _mat;
         // For example, a seed of 0.5 starts this doorway's clock at 20 seconds.
         _t = seed * 40f;                  // each word starts somewhere different
         _mat.SetShaderParameter("pad", Pad);
@@ -72,10 +71,10 @@ public partial class Doorway : Control
         _mat.SetShaderParameter("glow", light);
         _mat.SetShaderParameter("seed", seed);
         _mat.SetShaderParameter("t", _t);
-        Resized += () => { _mat.SetShaderParameter("size", Size); QueueRedraw(); };
+        Resized += SyncSize;
     }
 
-    void dv() { _mat.SetShaderParameter("size", Size); QueueRedraw(); }
+    void SyncSize() { _mat.SetShaderParameter("size", Size); QueueRedraw(); }
 
     public Texture2D Picture
     {

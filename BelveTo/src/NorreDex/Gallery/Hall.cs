@@ -110,12 +110,9 @@ namespace NorreDex.Gallery
         {
             // Handing over the same target again changes nothing, so a settled wall stays asleep.
             if (_toDeep == deep && _toMain == main && _toLight == light) return;
-            Color locDeep = deep;
-            Color locMain = main;
-            Color locLight = light;
-            _toDeep = locDeep;
-            _toMain = locMain;
-            _toLight = locLight;
+            _toDeep = deep;
+            _toMain = main;
+            _toLight = light;
             // Clearing _settled restarts the easing from whatever colours are current, so a change
             // made mid-fade blends on from there.
             _settled = false;
@@ -169,8 +166,7 @@ namespace NorreDex.Gallery
                 // target, so the wall never sleeps visibly short of it.
                 if (Apart(_deep, _toDeep) + Apart(_main, _toMain) + Apart(_light, _toLight) < 0.01f)
                 {
-                    var (d, m, l) = (_toDeep, _toMain, _toLight);
-                    _deep = d; _main = m; _light = l;
+                    (_deep, _main, _light) = (_toDeep, _toMain, _toLight);
                     _settled = true;
                 }
             }

@@ -289,16 +289,16 @@ public static class UiLook
         t.SetStylebox("pressed", "FlatButton", Pad(Box(Ink(0.12f)), 8, 4));
 
         // Sliders: a soft ink track, a gold fill and a lit knob — no native greys.
-        var taper = Box(Ink(0.14f), 2);
+        var sliderTrack = Box(Ink(0.14f), 2);
         // The 2px top and bottom margins give the horizontal track its thickness; the VSlider copy
         // below moves them to left and right so the vertical track gets the same width.
-        taper.ContentMarginTop = taper.ContentMarginBottom = 2;
-        taper.ContentMarginLeft = taper.ContentMarginRight = 0;
+        sliderTrack.ContentMarginTop = sliderTrack.ContentMarginBottom = 2;
+        sliderTrack.ContentMarginLeft = sliderTrack.ContentMarginRight = 0;
         foreach (var k in new[] { "HSlider", "VSlider" })
         {
             // Each slider kind gets its own copy, so the VSlider margin change does not alter the
             // HSlider box.
-            var slider = (StyleBoxFlat)taper.Duplicate();
+            var slider = (StyleBoxFlat)sliderTrack.Duplicate();
             if (k == "VSlider")
             {
                 slider.ContentMarginLeft = 2;
@@ -339,12 +339,12 @@ public static class UiLook
         }
 
         // Popup menus: the glass card, small and calm.
-        var tip = Box(Raised(0.98f), Radius + 2, Ink(0.1f), 1);
-        tip.ShadowColor = new Color(0, 0, 0, Light ? 0.18f : 0.45f);
-        tip.ShadowSize = 16;
-        tip.ShadowOffset = new Vector2(0, 6);
-        Pad(tip, 6, 6);
-        t.SetStylebox("panel", "PopupMenu", tip);
+        var menuPanel = Box(Raised(0.98f), Radius + 2, Ink(0.1f), 1);
+        menuPanel.ShadowColor = new Color(0, 0, 0, Light ? 0.18f : 0.45f);
+        menuPanel.ShadowSize = 16;
+        menuPanel.ShadowOffset = new Vector2(0, 6);
+        Pad(menuPanel, 6, 6);
+        t.SetStylebox("panel", "PopupMenu", menuPanel);
         // Every hover/focus fill uses the ember accent with onAccent ink.
         t.SetStylebox("hover", "PopupMenu", Box(new Color(Gold, 0.9f), 5));
         // Negative grow values pull each end in by 4px, so separators stop short of the card
@@ -500,8 +500,8 @@ public static class UiLook
                 float inside = Mathf.Clamp(r - dist, 0, 1);               // 1px anti-aliased edge
                 // The shadow circle sits 2px below centre. For r=14 its strength is 0.3 out to
                 // d=10 and fades to 0 at d=17, so it peeks out mostly under the disc.
-                float shadow = p.DistanceTo(new Vector2(c, c + 2)) is float d
-                    ? Mathf.Clamp(1f - (d - r + 4f) / 7f, 0, 1) * 0.3f : 0;
+                float d = p.DistanceTo(new Vector2(c, c + 2));
+                float shadow = Mathf.Clamp(1f - (d - r + 4f) / 7f, 0, 1) * 0.3f;
                 // Multiplying by (1 − inside) confines the shadow to outside the disc; blending
                 // then lays the disc over it.
                 var shade = new Color(0, 0, 0, shadow * (1 - inside));

@@ -30,7 +30,7 @@ public partial class WindowButton : Button
     /// <summary>
     /// Side in pixels of the symbol's square; r is half of it, so 9 gives r = (4.5, 4.5).
     /// </summary>
-    public float Glyph = 9f;
+    public float GlyphSize = 9f;
 
     /// <summary>
     /// Defaults to a Close button at 28x22.
@@ -79,7 +79,7 @@ public partial class WindowButton : Button
         // Only the close button turns its symbol white while hovered.
         var color = IsHovered() && ButtonKind == Kind.Close ? Colors.White : UiLook.Text;
         // Rounding keeps the centre on whole pixels; a 28x22 button gives c = (14, 11).
-        Vector2 c = (Size / 2f).Round(), r = new(Glyph / 2f, Glyph / 2f);
+        Vector2 c = (Size / 2f).Round(), r = new(GlyphSize / 2f, GlyphSize / 2f);
         const float w = 1.2f;
         // Pixel look turns antialiasing off so lines stay hard-edged.
         bool aa = !UiLook.Pixel;
@@ -95,12 +95,12 @@ public partial class WindowButton : Button
                 DrawLine(c + new Vector2(r.X * 0.5f, r.Y * 0.35f), c + new Vector2(0, -0.1f), color, w - 0.1f, aa);
                 break;
             case Kind.Maximise:
-                // Two overlapping squares: the front one, side Glyph - 2 (7 at 9), sits 2 lower,
+                // Two overlapping squares: the front one, side GlyphSize - 2 (7 at 9), sits 2 lower,
                 // and the polyline traces the back square's top and right edges, shifted 2 up and
                 // right.
                 if (_restored)
                 {
-                    float s = Glyph - 2f;
+                    float s = GlyphSize - 2f;
                     DrawRect(new Rect2(c + new Vector2(-r.X, -r.Y + 2), new Vector2(s, s)), color, false, w, aa);
                     DrawPolyline(new[]
                     {
@@ -110,7 +110,7 @@ public partial class WindowButton : Button
                 }
                 else
                 {
-                    DrawRect(new Rect2(c - r, new Vector2(Glyph, Glyph)), color, false, w, aa);
+                    DrawRect(new Rect2(c - r, new Vector2(GlyphSize, GlyphSize)), color, false, w, aa);
                 }
                 break;
             default:
