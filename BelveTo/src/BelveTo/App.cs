@@ -25,7 +25,7 @@ using NorreDex.Gallery;
 using NorreDex.Ui;
 using BelveTo.Core;
 using BelveTo.Ui;
-using Glyphs = NorreDex.Chrome.Glyphs.G;
+using G = NorreDex.Chrome.Glyphs.G;
 
 namespace BelveTo;
 
@@ -309,7 +309,7 @@ public partial class App : Node
     }
 
     /// <summary>The one button an app's state calls for.</summary>
-    public readonly record struct Offer(string Text, Glyphs Glyph, bool Enabled, float Share = -1);
+    public readonly record struct Offer(string Text, G Glyph, bool Enabled, float Share = -1);
 
     public Offer Main(CatalogApp a)
     {
@@ -321,23 +321,23 @@ public partial class App : Node
         {
             string text = job.State == JobState.Paused ? "Paused" : job.State == JobState.Waiting ? "Waiting"
                 : job.State == JobState.Installing ? "Installing" : $"{(int)(job.Share * 100)}%";
-            return new(text, job.State == JobState.Paused ? Glyphs.Play : Glyphs.Close, true, (float)job.Share);
+            return new(text, job.State == JobState.Paused ? G.Play : G.Close, true, (float)job.Share);
         }
         // A present build that is running gets a disabled Running button in place of Play.
         if ((state is AppState.Installed or AppState.Outside or AppState.Local) && Hub.Runner.IsRunning(a.Id))
-            return new("Running", Glyphs.Play, false);
+            return new("Running", G.Play, false);
         // Store links are tried in a fixed order before the website. Any state not named falls to
         // Install, NotInstalled included. A Busy app whose job can't be found also falls to
         // Install.
         return state switch
         {
-            AppState.Installed or AppState.Outside or AppState.Local => new("Play", Glyphs.Play, true),
-            AppState.UpdateAvailable => new("Update", Glyphs.Refresh, true),
-            AppState.Locked => new("Unlock", Glyphs.Lock, true),
+            AppState.Installed or AppState.Outside or AppState.Local => new("Play", G.Play, true),
+            AppState.UpdateAvailable => new("Update", G.Refresh, true),
+            AppState.Locked => new("Unlock", G.Lock, true),
             AppState.External => new(a.Links.Steam is not null ? "Get on Steam"
-                : a.Links.Itch is not null ? "Get on itch.io" : "Open website", Glyphs.Outside, true),
-            AppState.ComingSoon => new(Hub.ThisPC ? "No build yet" : "Coming soon", Glyphs.Clock, false),
-            _ => new("Install", Glyphs.Download, true),
+                : a.Links.Itch is not null ? "Get on itch.io" : "Open website", G.Outside, true),
+            AppState.ComingSoon => new(Hub.ThisPC ? "No build yet" : "Coming soon", G.Clock, false),
+            _ => new("Install", G.Download, true),
         };
     }
 
@@ -705,12 +705,12 @@ public partial class App : Node
     // The window: one glass pane, the hall behind it, and five places inside.
     // ===========================================================================
 
-    private static readonly (string Id, string Label, Glyphs Glyph)[] Tabs =
+    private static readonly (string Id, string Label, G Glyph)[] Tabs =
     [
-        ("home", "Home", Glyphs.Door),
-        ("library", "Library", Glyphs.Grid),
-        ("downloads", "Downloads", Glyphs.Download),
-        ("settings", "Settings", Glyphs.Gear),
+        ("home", "Home", G.Door),
+        ("library", "Library", G.Grid),
+        ("downloads", "Downloads", G.Download),
+        ("settings", "Settings", G.Gear),
     ];
 
     /// <summary>
@@ -774,7 +774,7 @@ public partial class App : Node
         column.OffsetLeft = 8; column.OffsetRight = Rail - 8; column.OffsetTop = 56; column.OffsetBottom = -14;
         column.MouseFilter = Control.MouseFilterEnum.Ignore;
         _railBox.AddChild(column);
-        foreach ((string id, string label, Glyphs glyph) in Tabs)
+        foreach ((string id, string label, G glyph) in Tabs)
         {
             // An expanding spacer before Settings pushes that button to the bottom of the rail.
             if (id == "settings") column.AddChild(new Control { SizeFlagsVertical = Control.SizeFlags.ExpandFill, MouseFilter = Control.MouseFilterEnum.Ignore });
@@ -789,7 +789,7 @@ public partial class App : Node
         brand.MouseFilter = Control.MouseFilterEnum.Ignore;
         _railBox.AddChild(brand);
         // Hidden until HubChanged has something to say.
-        _notice = new("Offline", Glyphs.Info, () => Open("settings"), false) { Visible = false };
+        _notice = new("Offline", G.Info, () => Open("settings"), false) { Visible = false };
         _notice.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.TopRight);
         // Anchored top right and growing leftward, so its right edge stays 156 pixels in from the
         // window's edge.
@@ -1110,7 +1110,7 @@ public partial class App : Node
         RichTextLabel page = new()
         {
             Text = notices,
-            CustomMinimumSize = new(720, System.Math.Min(460, _ui.Size.Y - 260)),
+            CustomMinimumSize = new(720, Math.Min(460, _ui.Size.Y - 260)),
             SelectionEnabled = true, FocusMode = Control.FocusModeEnum.All,
         };
         page.AddThemeFontOverride("normal_font", UiLook.Body(440));

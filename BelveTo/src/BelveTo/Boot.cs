@@ -17,10 +17,10 @@ public partial class Boot : Node
 {
     public static string Arg(string name)
     {
-        var a = OS.GetCmdlineUserArgs().FirstOrDefault(a => a.StartsWith($"--{name}="));
+        var arg = OS.GetCmdlineUserArgs().FirstOrDefault(a => a.StartsWith($"--{name}="));
         // Skips "--", the name and "=", so name "home" with "--home=/data" yields "/data"; null
         // when no argument matches.
-        return a?[(name.Length + 3)..];
+        return arg?[(name.Length + 3)..];
     }
 
     /// <summary>

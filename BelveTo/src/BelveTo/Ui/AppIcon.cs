@@ -50,18 +50,18 @@ public partial class AppIcon : Control
 
     public override void _Draw()
     {
-        var r = Size;
+        var size = Size;
         // Corner radius scales with width, so a 96-pixel tile rounds by about 22 pixels.
-        float rad = r.X * 0.23f;
+        float rad = size.X * 0.23f;
         var whole = new Rect2(Vector2.Zero, Size);
         if (_tex != null) { Glyphs.RoundedTexture(this, _tex, whole, rad); return; }
         Glyphs.Rounded(this, whole, _tint.Deep.Lerp(_tint.Main, 0.22f), rad);
         // The arch, smaller and fainter behind, as everywhere else — recognisably the same app.
-        var arch = Glyphs.Arch(Size / 2 + new Vector2(0, r.X * 0.02f), r.X * 0.42f, r.X * 0.58f, 10);
+        var arch = Glyphs.Arch(Size / 2 + new Vector2(0, size.X * 0.02f), size.X * 0.42f, size.X * 0.58f, 10);
         DrawColoredPolygon(arch, _tint.Main.Lerp(_tint.Light, 0.45f));
         // Appending the first point closes the outline; the stroke never drops below 1.2 pixels on
         // small tiles.
-        DrawPolyline(arch.Append(arch[0]).ToArray(), _tint.Light.Lerp(Colors.White, 0.4f), Mathf.Max(1.2f, r.X * 0.025f), true);
+        DrawPolyline(arch.Append(arch[0]).ToArray(), _tint.Light.Lerp(Colors.White, 0.4f), Mathf.Max(1.2f, size.X * 0.025f), true);
         Glyphs.RoundedOutline(this, whole, UiLook.Ink(0.14f), 1, rad);
     }
 }

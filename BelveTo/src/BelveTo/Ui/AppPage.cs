@@ -105,11 +105,11 @@ public partial class AppPage : Page
         Kit.Clear(Col);
         var hub = App.Hub;
         var back = new Btn("Back", G.Back, App.Back, bare: true) { SizeFlagsHorizontal = SizeFlags.ShrinkBegin };
-        Col.AddChild(Kit.Inset(back, 102, 46, 32, 6));
+        Col.AddChild(Kit.Inset(back, 102, 46, Right, 6));
 
         // The row of apps along the top is how you get between them. It sits above the preview and
         // the facts both, so moving between two apps doesn't jump around.
-        Col.AddChild(Kit.Inset(Switcher(a), 116, 0, 32, 14));
+        Col.AddChild(Kit.Inset(Switcher(a), Left, 0, Right, 14));
 
         // The screenshots, as a carousel; the details on the right. They share the width, so
         // the details start at the same x whichever page you are on.
@@ -119,7 +119,7 @@ public partial class AppPage : Page
         side.CustomMinimumSize = new Vector2(330, 0);
         // The 330 minimum and the 1.75 stretch ratio match the lower row, so both rows split the
         // width alike.
-        Col.AddChild(Kit.Inset(Kit.Row(34, _viewer, side), 116, 0, 32, 26));
+        Col.AddChild(Kit.Inset(Kit.Row(34, _viewer, side), Left, 0, Right, 26));
 
         side.AddChild(Kit.Row(16, new AppIcon(App, a, 72), Kit.Title(a.Name)));
         side.AddChild(Kit.Gap(0, 12));
@@ -183,7 +183,7 @@ public partial class AppPage : Page
 
         var left = Kit.Col(28); left.SizeFlagsHorizontal = SizeFlags.ExpandFill; left.SizeFlagsStretchRatio = 1.75f;
         var right = Kit.Col(18); right.SizeFlagsHorizontal = SizeFlags.ExpandFill; right.CustomMinimumSize = new Vector2(330, 0);
-        Col.AddChild(Kit.Inset(Kit.Row(34, left, right), 116, 0, 32, 50));
+        Col.AddChild(Kit.Inset(Kit.Row(34, left, right), Left, 0, Right, 50));
 
         if (!string.IsNullOrWhiteSpace(a.Description))
             left.AddChild(Kit.Col(10, Kit.Text("About"), Kit.Text(a.Description, 15, 440, false, true).Also(t => t.AddThemeConstantOverride("line_spacing", 6))));
@@ -285,8 +285,8 @@ public partial class AppPage : Page
     /// <summary>The second thing on offer, when there is one: playing the version you already
     /// have while the new one comes, when playing it is safe; installing a copy BelveTo
     /// didn't put there.</summary>
-    private Btn Second(string text, G k, Action go) =>
-        new Btn(text, k, go, false, false, "", 40) { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+    private Btn Second(string text, G glyph, Action go) =>
+        new Btn(text, glyph, go, false, false, "", 40) { SizeFlagsHorizontal = SizeFlags.ExpandFill };
 
     /// <summary>The line under the big button, and the pause/cancel row, for whatever state the
     /// app is in. <see cref="Changed"/> rebuilds only when the answers could have changed; the

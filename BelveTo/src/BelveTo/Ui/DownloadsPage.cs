@@ -44,7 +44,7 @@ public partial class DownloadsPage : Page
         _clear = new Btn("Clear finished", null, () => app.Hub.Queue.ClearFinished(), height: 36);
         Title("Downloads", _clear, _all);
         _list = Kit.Col(10);
-        Col.AddChild(Inset(_list, 116, 8, 32, 40));
+        Col.AddChild(Inset(_list, Left, 8, Right, 40));
     }
 
     public override void Opened() => Changed();
@@ -210,8 +210,8 @@ public partial class DownloadsPage : Page
             // reading "Updated". Every other state asks App for its progress text.
             var say = j.State switch
             {
-                _ when j.State == JobState.Failed => j.Error,
-                _ when j.State == JobState.Done => j.Kind switch { "Install" => "Installed", "Repair" => "Repaired", _ => "Updated" },
+                JobState.Failed => j.Error,
+                JobState.Done => j.Kind switch { "Install" => "Installed", "Repair" => "Repaired", _ => "Updated" },
                 _ => _app.Progress(j.AppId),
             };
             // Text and colour are rewritten only on change, so each Progress tick does not
@@ -224,7 +224,7 @@ public partial class DownloadsPage : Page
             }
             _retry.Visible = j.State == JobState.Failed;
             // Play needs a finished job, an app the hub can still find, and CanPlay agreeing.
-            _play.Visible = j.State == JobState.Done && _app.Hub.Find(j.AppId) is { } a2 && _app.CanPlay(a2);
+            _play.Visible = j.State == JobState.Done && _app.Hub.Find(j.AppId) is { } app && _app.CanPlay(app);
             // While installing, neither pause nor cancel is offered. For stopped jobs, cancel
             // stays visible with the "Remove from the list" tooltip.
             _pause.Visible = j.Active && j.State != JobState.Installing;

@@ -175,13 +175,13 @@ public partial class Hero : Control
         _main.Refresh();
         // NotInstalled shows the package size, Busy shows the progress text, and every other
         // state clears the line.
-        var tx = _app.Hub.StateOf(a) switch
+        var text = _app.Hub.StateOf(a) switch
         {
             AppState.NotInstalled  => Words.Bytes(a.Package.Size),   // the download this is about to be
             AppState.Busy          => _app.Progress(a.Id),
             _                      => ""
         };
-        if (_line.Text != tx) _line.Text = tx;
+        if (_line.Text != text) _line.Text = text;
     }
 
     /// <summary>From App — the fades and the slow rhythm.</summary>
@@ -190,12 +190,12 @@ public partial class Hero : Control
         // At 1.6 per second, a fade from 0 reaches 1 after 0.625 s.
         if (_mix < 1) _mix = Math.Min(1, _mix + (float)dt * 1.6f);   // settles inside a second
         // _a stays invisible until its texture exists, then shows at _mix.
-        _a.Modulate = new Color(1, 1, 1, _a.Ready_ ? _mix : 0);
+        _a.Modulate = new Color(1, 1, 1, _a.HasPicture ? _mix : 0);
         // While _a's picture is still loading, _b stays fully opaque as a placeholder. Once _a is
         // ready, or has no usable picture, _b fades out as _mix rises.
-        _b.Modulate = new Color(1, 1, 1, 1 - _mix * (_a.Ready_ || !_a.Wanted ? 1 : 0));
+        _b.Modulate = new Color(1, 1, 1, 1 - _mix * (_a.HasPicture || !_a.Wanted ? 1 : 0));
         // _b is hidden once the fade is done, unless _a is still waiting for a picture.
-        _b.Visible = _mix < 1 || (!_a.Ready_ && _a.Wanted);
+        _b.Visible = _mix < 1 || (!_a.HasPicture && _a.Wanted);
 
         // Pictures arrive later, so both layers are checked every tick until they have a texture.
         _a.Look(); _b.Look();
@@ -222,7 +222,7 @@ public partial class Hero : Control
         private readonly ShaderMaterial _mat;
         private MediaRef _m;
         private Texture2D _tex;
-        public bool Ready_ => _tex != null;
+        public bool HasPicture => _tex != null;
         /// <summary>
         /// False when there is no cover or the 1920 picture is reported broken. Tick then stops
         /// holding _b opaque for it.
@@ -327,8 +327,8 @@ public partial class Hero : Control
         {
             if (e is InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: true } b)
             { AcceptEvent(); _hero.Go(Math.Clamp((int)(b.Position.X / 26), 0, _n - 1)); }
-            else if (e is InputEventKey { Pressed: true, Keycode: Key.Left or Key.Right })
-            { AcceptEvent(); _hero.Go(_now + (((InputEventKey)e).Keycode == Key.Left ? -1 : 1)); }
+            else if (e is InputEventKey { Pressed: true, Keycode: Key.Left or Key.Right } k)
+            { AcceptEvent(); _hero.Go(_now + (k.Keycode == Key.Left ? -1 : 1)); }
         }
     }
 }

@@ -13,7 +13,6 @@ using System.Linq;
 using Godot;
 using static NorreDex.Chrome.Glyphs;
 using BelveTo.Core;
-using BelveTo.Ui;
 namespace BelveTo.Ui
 {
     /// <summary>Where the gallery lives. And where the builds folder lives, when there's nothing to gallery.</summary>
@@ -42,7 +41,7 @@ namespace BelveTo.Ui
             // The little meter: how complete your collection is, as a number.
             _count = Kit.Text("", 15, 560);
             _arches = new Colonnade(app);
-            _meter = Kit.Inset(Kit.Col(10, _count, _arches), 116, 18, 32, 10);
+            _meter = Kit.Inset(Kit.Col(10, _count, _arches), Left, 18, Right, 10);
             Col.AddChild(_meter);
 
             _rows = Kit.Col();
@@ -59,7 +58,7 @@ namespace BelveTo.Ui
                 Kit.Title("Every dream, one doorway", 34, serif: false),
                 _emptyText,
                 Kit.Flow(10, retry, _builds));
-            Col.AddChild(Kit.Inset(_empty, 128, 180, 32, 40));
+            Col.AddChild(Kit.Inset(_empty, 128, 180, Right, 40));
             Col.AddChild(Kit.Gap(0, 24));
         }
 
@@ -147,10 +146,10 @@ namespace BelveTo.Ui
         {
             // An empty list adds neither a heading nor a strip.
             var list = apps.ToList(); if (list.Count == 0) return;
-            _rows.AddChild(Kit.Inset(Kit.Text(name, 18, 620), 116, 20, 32, -8));
-            var t = new Strip(116, 32, 30) { Still = App.Hub.Settings.ReduceMotion };
-            foreach (var a in list) { var card = new PortalCard(App, a, false); _cards.Add(card); t.Add(card); }
-            _rows.AddChild(t);
+            _rows.AddChild(Kit.Inset(Kit.Text(name, 18, 620), Left, 20, Right, -8));
+            var strip = new Strip(Left, Right, 30) { Still = App.Hub.Settings.ReduceMotion };
+            foreach (var a in list) { var card = new PortalCard(App, a, false); _cards.Add(card); strip.Add(card); }
+            _rows.AddChild(strip);
         }
 
         public override void Frame(double dt)

@@ -76,12 +76,12 @@ public partial class LibraryPage : Page
 			_pills[id] = b;
 			bar.AddChild(b);
 		}
-		Col.AddChild(Kit.Inset(bar, 116, 0, 32, 14));
+		Col.AddChild(Kit.Inset(bar, Left, 0, Right, 14));
 
 		_grid = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, MouseFilter = Control.MouseFilterEnum.Pass };
 		_grid.AddThemeConstantOverride("h_separation", 34);
 		_grid.AddThemeConstantOverride("v_separation", 40);
-		Col.AddChild(Kit.Inset(_grid, 120, 20, 32, 40));
+		Col.AddChild(Kit.Inset(_grid, 120, 20, Right, 40));
 
 		// Empty is not unlucky: it says what the filter shows and offers the way
 		// out, rather than leaving the selected pill looking switched off.
@@ -93,7 +93,7 @@ public partial class LibraryPage : Page
 			Choose("all");
 		}, false, false) { SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
 		_nothing = Kit.Col(16, _none, _noneDo);
-		Col.AddChild(Kit.Inset(_nothing, 116, 60, 32, 0));
+		Col.AddChild(Kit.Inset(_nothing, Left, 60, Right, 0));
 	}
 
 	public override void Opened()

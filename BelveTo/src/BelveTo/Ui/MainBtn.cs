@@ -17,7 +17,7 @@ public partial class MainBtn : Button
     private readonly App _app;
     private readonly CatalogApp _a;
     private readonly Color _fill;
-    private readonly int _size;
+    private readonly int _fontSize;
     private App.Offer _offer;
 
     public MainBtn() { }
@@ -25,7 +25,7 @@ public partial class MainBtn : Button
     public MainBtn(App app, CatalogApp a, bool large = false)
     {
         _app = app; _a = a;
-        _size = large ? 16 : 13;
+        _fontSize = large ? 16 : 13;
         _fill = Tint.Of(a).Button;
         CustomMinimumSize = new Vector2(large ? 190 : 0, large ? 52 : 36);
         FocusMode = FocusModeEnum.All;
@@ -47,7 +47,7 @@ public partial class MainBtn : Button
     {
         // Text width plus padding of 5.2 font sizes, 67.6 pixels at size 13; height 0 leaves the
         // height to CustomMinimumSize.
-        float w = UiLook.Body(650).GetStringSize(_offer.Text ?? "", HorizontalAlignment.Left, -1, _size).X + _size * 5.2f;
+        float w = UiLook.Body(650).GetStringSize(_offer.Text ?? "", HorizontalAlignment.Left, -1, _fontSize).X + _fontSize * 5.2f;
         return new Vector2(w, 0);
     }
 
@@ -68,22 +68,22 @@ public partial class MainBtn : Button
         // Glyph and words are centred together; the glyph takes 1.5 font sizes before the words.
         var font = UiLook.Body(650);
         string text = _offer.Text ?? "";
-        float w = font.GetStringSize(text, HorizontalAlignment.Left, -1, _size).X + _size * 1.5f;
+        float w = font.GetStringSize(text, HorizontalAlignment.Left, -1, _fontSize).X + _fontSize * 1.5f;
         float x = (Size.X - w) / 2;
-        Glyphs.Draw(this, _offer.Glyph, new Vector2(x + _size * 0.5f, r), _size * 1.15f, ink, 1.5f);
-        DrawString(font, new Vector2(x + _size * 1.5f, r + _size * 0.36f), text, HorizontalAlignment.Left, -1, _size, ink);
+        Glyphs.Draw(this, _offer.Glyph, new Vector2(x + _fontSize * 0.5f, r), _fontSize * 1.15f, ink, 1.5f);
+        DrawString(font, new Vector2(x + _fontSize * 1.5f, r + _fontSize * 0.36f), text, HorizontalAlignment.Left, -1, _fontSize, ink);
     }
 
     public void Refresh()
     {
         var o = _app.Main(_a);
         if (o == _offer) return;
-        bool re = o.Text != _offer.Text;
+        bool relabel = o.Text != _offer.Text;
         _offer = o;
         Disabled = !o.Enabled;
         AccessibilityName = o.Text + ", " + _a.Name;
         MouseDefaultCursorShape = o.Enabled ? CursorShape.PointingHand : CursorShape.Arrow;
-        if (re) UpdateMinimumSize();
+        if (relabel) UpdateMinimumSize();
         QueueRedraw();
     }
 }

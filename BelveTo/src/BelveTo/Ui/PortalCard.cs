@@ -44,7 +44,7 @@ public partial class PortalCard:Control
 	{
 		_app=app;A=a;
 		var tint=Tint.Of(a);
-		int w=W,h=ArchH;
+		int w=W,h=DoorH;
 		// The height is the door plus the caption room: 128 pixels in the launcher layout, which
 		// also holds the main button at h+72, and 92 otherwise. For the arch shape that gives
 		// 232+128=360 or 232+92=324.
@@ -55,7 +55,7 @@ public partial class PortalCard:Control
 		AccessibilityName=$"{a.Name}. {a.Tagline}";
 		// The doorway is painted out to where its stone stops and is pulled back by its bleed, so the stone itself — not the
 		// empty corner around it — sits clear of the name.
-		_door=new Doorway(tint.Deep,tint.Main,tint.Light,Tint.Seed(a.Id)){Position=-new Vector2(26,26),Size=new Vector2(w,h)+new Vector2(26,26)*2,Shape=Shape,Still=app.Hub.Settings.ReduceMotion};
+		_door=new Doorway(tint.Deep,tint.Main,tint.Light,Tint.Seed(a.Id)){Position=-new Vector2(Doorway.Pad,Doorway.Pad),Size=new Vector2(w,h)+new Vector2(Doorway.Pad,Doorway.Pad)*2,Shape=Shape,Still=app.Hub.Settings.ReduceMotion};
 		// For the arch shape the doorway spans 238 by 284 pixels from (-26,-26), reaching 26
 		// pixels past each edge of the card.
 		AddChild(_door);
@@ -177,8 +177,8 @@ public partial class PortalCard:Control
 		// time and current size. Cards outside the launcher keep the tagline.
 		if(_main!=null)
 		{
-			LocalBuild? me=_app.Hub.BuildOf(A.Id);
-			line=me!=null?$"Built {Look.When(me.Built)} · {Core.Words.Bytes(me.Size)}":s==AppState.Busy?_app.Progress(A.Id)
+			LocalBuild? build=_app.Hub.BuildOf(A.Id);
+			line=build!=null?$"Built {Look.When(build.Built)} · {Core.Words.Bytes(build.Size)}":s==AppState.Busy?_app.Progress(A.Id)
 				:installed==null?(s==AppState.Outside?"Installed outside BelveTo"
 					:s==AppState.ComingSoon?(_app.Hub.ThisPC?"Nothing exported yet":"On its way")
 					:A.Package!=null?Core.Words.Bytes(A.Package.Size)+" to download":line)
@@ -188,7 +188,7 @@ public partial class PortalCard:Control
 		// Each tuple is the text, glyph and brightness for Badge.Set. The when guards apply only
 		// to cards without a main button, so launcher cards in those states fall through to a null
 		// text with the photo glyph.
-		var st=s switch
+		var badge=s switch
 		{
 			AppState.UpdateAvailable=>("Update",G.Refresh,true),
 			AppState.Installed or AppState.Outside or AppState.Local when _main==null=>("",G.Check,false),
@@ -196,13 +196,13 @@ public partial class PortalCard:Control
 			AppState.ComingSoon when _main==null=>(_app.Hub.ThisPC?"No build yet":"Coming soon",G.Clock,false),
 			_=>(null,G.Photo,false)
 		};
-		_badge.Set(st);
+		_badge.Set(badge);
 		Offer();
 	}
 
 	// A card's picture can hit the place in a page long after the card did — a build that hadn't launched finds its export
 	// arriving minutes on — so it's looked for while it's both on screen and near the viewport, and stops the moment one comes.
-	bool _looking;
+	bool _lookedUp;
 	/// <summary>
 	/// The width asked of the picture cache. It is 0 until the first look sets it to 640.
 	/// </summary>
@@ -222,7 +222,7 @@ public partial class PortalCard:Control
 	/// Card width and door height by shape: frame 264 by 148, portal 208 square, arch 186 by 232.
 	/// </summary>
 	public static int W=>Shape switch{Doorway.Form.Frame=>264,Doorway.Form.Portal=>208,_=>186};
-	public static int ArchH=>Shape switch{Doorway.Form.Frame=>148,Doorway.Form.Portal=>208,_=>232};
+	public static int DoorH=>Shape switch{Doorway.Form.Frame=>148,Doorway.Form.Portal=>208,_=>232};
 	/// <summary>The door at the size it earns when it's the only one a page has: as wide as the page allows and as tall
 	/// down to where its own caption starts.</summary>
 	public static Vector2 Big(float h,float most)
@@ -232,7 +232,7 @@ public partial class PortalCard:Control
 		{
 			// A frame keeps its sixteen by nine, as wide as the room and the height allow.
 			Doorway.Form.Frame=>new Vector2(wide()+cap,wide()*9f/16f+cap),
-			Doorway.Form.Portal=>new Vector2(occ()+cap,occ()+cap),
+			Doorway.Form.Portal=>new Vector2(side()+cap,side()+cap),
 			// An arch's proportion is the answer everywhere else.
 			_=>new Vector2(h*0.78f,h)
 		};
@@ -240,7 +240,7 @@ public partial class PortalCard:Control
 		// 452. Max keeps both helpers at least 1 when the room is smaller than the caption.
 		float wide()=>Math.Max(1,Math.Min((h-cap)*16f/9f,most-cap));
 		// For a portal with h=452 and most=300: min(400, 248)=248, so the door is 300 by 300.
-		float occ()=>Math.Max(1,Math.Min(h-cap,most-cap));
+		float side()=>Math.Max(1,Math.Min(h-cap,most-cap));
 	}
 	/// <summary>Looks for the card's picture while the card is on screen or near it. It stops once the picture comes or
 	/// once the cover turns out to be broken.</summary>
@@ -248,7 +248,7 @@ public partial class PortalCard:Control
 	{
 		// Once a picture or a broken verdict arrives, processing is also switched off, so this
 		// guard mostly turns away cards with no cover or hidden cards.
-		if(_looking||A.Cover is null||!IsVisibleInTree())return;
+		if(_lookedUp||A.Cover is null||!IsVisibleInTree())return;
 		// Within 300 pixels of the page it looks for a picture too, so what's there by the time you scroll to it is
 		// already the right one.
 		var ahead=GetGlobalRect().Grow(300);
@@ -256,9 +256,9 @@ public partial class PortalCard:Control
 		_wide=_wide==0?640:_wide;
 		var tex=_app.Pictures.Get(A.Cover,_wide);
 		// tex stays null while the picture is still loading, so the next frame asks again.
-		if(tex!=null){_door.Picture=tex;_looking=true;SetProcess(false);}
+		if(tex!=null){_door.Picture=tex;_lookedUp=true;SetProcess(false);}
 		// A cover that can't be had stops the looking too.
-		else if(_app.Pictures.Broken(A.Cover,_wide)){_looking=true;SetProcess(false);}
+		else if(_app.Pictures.Broken(A.Cover,_wide)){_lookedUp=true;SetProcess(false);}
 	}
 
 	public override void _GuiInput(InputEvent e)

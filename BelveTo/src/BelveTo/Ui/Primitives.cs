@@ -95,7 +95,7 @@ public partial class Btn : Button
         // A corner radius just under half the height makes a pill: 36 gives 17.
         int r = height / 2 - 1;
         var warm = danger ? Look.Red : Look.Accent;
-        void st(string state, Color c, Color? rim = null)
+        void Style(string state, Color c, Color? rim = null)
         {
             var b = UiLook.Box(c, r, rim, rim.HasValue ? 1 : 0);
             // 38 leaves room for the glyph that `_Draw` centres at x = 22.
@@ -104,13 +104,13 @@ public partial class Btn : Button
             b.ContentMarginTop = b.ContentMarginBottom = 2;
             AddThemeStyleboxOverride(state, b);
         }
-        st("normal", accent ? warm : bare ? Colors.Transparent : UiLook.Ink(0.08f));
-        st("hover", accent ? warm.Lightened(.15f) : UiLook.Ink(0.15f));
+        Style("normal", accent ? warm : bare ? Colors.Transparent : UiLook.Ink(0.08f));
+        Style("hover", accent ? warm.Lightened(.15f) : UiLook.Ink(0.15f));
         // Plain buttons show pressed as a faint accent fill with an accent rim; accent buttons
         // just darken.
-        st("pressed", accent ? warm.Darkened(.12f) : new Color(Look.Accent, .18f), accent ? null : new Color(Look.Accent, .5f));
-        st("hover_pressed", accent ? warm.Darkened(.08f) : new Color(Look.Accent, .24f), accent ? null : new Color(Look.Accent, .6f));
-        st("disabled", UiLook.Ink(0.04f));
+        Style("pressed", accent ? warm.Darkened(.12f) : new Color(Look.Accent, .18f), accent ? null : new Color(Look.Accent, .5f));
+        Style("hover_pressed", accent ? warm.Darkened(.08f) : new Color(Look.Accent, .24f), accent ? null : new Color(Look.Accent, .6f));
+        Style("disabled", UiLook.Ink(0.04f));
         AddThemeStyleboxOverride("focus", Look.Focus(r + 2));
         // Every text state shares one colour, so only the boxes and glyph signal state.
         foreach (var f in new[] { "font_color", "font_hover_color", "font_pressed_color", "font_focus_color", "font_hover_pressed_color" })

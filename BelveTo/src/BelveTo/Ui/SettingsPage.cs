@@ -11,7 +11,6 @@
 using Godot;
 using NorreDex.Chrome;
 using static NorreDex.Chrome.Glyphs;
-using BelveTo;
 using BelveTo.Core;
 
 namespace BelveTo.Ui;
@@ -28,7 +27,7 @@ public partial class SettingsPage : Page
     private HubSettings S => App.Hub.Settings;
 
     private Label _where;
-    private Label _seen;
+    private Label _status;
 
     public SettingsPage(App app) : base(app)
     {
@@ -37,8 +36,8 @@ public partial class SettingsPage : Page
         _box.CustomMinimumSize = new Vector2(760, 0);
         // Zero clears the expand flag, so the column keeps its 760 minimum width and does not
         // stretch across wide windows.
-        _box.SizeFlagsHorizontal = 0;
-        Col.AddChild(Kit.Inset(_box, 116, 6, 32, 50));
+        _box.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
+        Col.AddChild(Kit.Inset(_box, Left, 6, Right, 50));
     }
 
     /// <summary>
@@ -53,7 +52,7 @@ public partial class SettingsPage : Page
         // Cleared because the status row lives in one of two cards depending on ThisPC. ThisPC
         // true always passes the check below and sets it there, and ThisPC false sets it in the
         // updates card, so after Build it is never null.
-        _seen = null;
+        _status = null;
 
         if (S.ThisPC || App.BuildsFolder != null)
         {
@@ -65,7 +64,7 @@ public partial class SettingsPage : Page
             Kit.Line(source, "Builds folder", S.ThisPC ? S.BuildsFolder ?? "None yet" : App.BuildsFolder,
                 new Btn("Change", G.Folder, App.PickBuildsFolder));
             if (S.ThisPC)
-                _seen = Kit.Line(source, "On show", " ", new Btn("Look again", G.Refresh, () => App.Check(true))).GetChild(0).GetChild<Label>(1);
+                _status = Kit.Line(source, "On show", " ", new Btn("Look again", G.Refresh, () => App.Check(true))).GetChild(0).GetChild<Label>(1);
         }
 
         var install = Kit.Card(_box, "Installing");
@@ -91,7 +90,7 @@ public partial class SettingsPage : Page
             Kit.Pick(updates, "Catalog", "Beta also lists apps that aren't finished. They can have rough edges",
                 new[] { ("stable", "Stable"), ("beta", "Beta") }, S.Channel, v => App.SetChannel(v), 220);
         if (!S.ThisPC)
-            _seen = Kit.Line(updates, "Catalog on show", " ", new Btn("Check now", G.Refresh, () => App.Check(true))).GetChild(0).GetChild<Label>(1);
+            _status = Kit.Line(updates, "Catalog on show", " ", new Btn("Check now", G.Refresh, () => App.Check(true))).GetChild(0).GetChild<Label>(1);
 
         var app = Kit.Card(_box, "BelveTo");
         if (OS.HasFeature("editor"))
@@ -131,12 +130,12 @@ public partial class SettingsPage : Page
     public override void Changed()
     {
         // Guards calls that come before the first Build.
-        if (_seen == null) return;
+        if (_status == null) return;
         var h = App.Hub;
         // Written only when it differs, to avoid needless label updates.
         if (_where.Text != h.AppsRoot) _where.Text = h.AppsRoot;
-        if (h.ThisPC) _seen.Text = h.Trouble ?? $"{h.Catalog.Apps.Count} apps, {h.Builds} with a build. New exports show up by themselves";
-        else _seen.Text = h.Checking ? "Checking…" : !h.Distrusted
+        if (h.ThisPC) _status.Text = h.Trouble ?? $"{h.Catalog.Apps.Count} apps, {h.Builds} with a build. New exports show up by themselves";
+        else _status.Text = h.Checking ? "Checking…" : !h.Distrusted
             ? (h.Catalog.Serial != 0 ? $"Issued {Look.When(h.Catalog.Issued)}, {h.Catalog.Apps.Count} apps" + (h.Trouble != null ? ". " + h.Trouble : h.Online ? ". Up to date" : "") : (h.Trouble ?? "None yet"))
             : "The last one was refused. " + h.Trouble;
     }

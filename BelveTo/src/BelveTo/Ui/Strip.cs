@@ -64,7 +64,7 @@ public partial class Strip : Control
     /// the strip.
     /// </summary>
     readonly HBoxContainer _row;
-    readonly Chevron _back, _on;
+    readonly Chevron _back, _forward;
     readonly float _left, _right;
     /// <summary>
     /// Row offsets in pixels, always between Least and 0: _at is what is drawn, _to is where the
@@ -99,7 +99,7 @@ public partial class Strip : Control
         _row.MinimumSizeChanged += Fit;
         Resized += Fit;
         _back = Way(G.Back, -1);
-        _on = Way(G.Forward, 1);
+        _forward = Way(G.Forward, 1);
     }
 
     // a glyph button at one edge, hidden until there is more that way
@@ -167,12 +167,12 @@ public partial class Strip : Control
         _row.Position = new Vector2(MathF.Round(_left + _at), 26);
         // The one-pixel margins keep a glyph hidden while the target is within a pixel of an end.
         _back.Visible = _to < -1; // nothing lies past the start
-        _on.Visible = _to > Least + 1;
+        _forward.Visible = _to > Least + 1;
 
         // the glyphs center on the cards' arch
-        float cy = 26 + PortalCard.ArchH / 2 - 22;
+        float cy = 26 + PortalCard.DoorH / 2 - 22;
         _back.Position = new Vector2(_left - 22, cy);
-        _on.Position = new Vector2(Size.X - _right - 22, cy);
+        _forward.Position = new Vector2(Size.X - _right - 22, cy);
     }
 
     public override void _GuiInput(InputEvent e)

@@ -22,7 +22,7 @@ public partial class Viewer : VBoxContainer
 {
     private readonly App _app;
     private readonly List<MediaRef> _list;
-    private readonly List<Frame> _small = [];
+    private readonly List<Frame> _thumbs = [];
     private readonly Control _stage;
     private readonly Frame _picture;
     private readonly VideoStreamPlayer _video;
@@ -69,10 +69,10 @@ public partial class Viewer : VBoxContainer
             _stage.AddChild(door);
             _stage.Resized += () =>
             {
-                var pad = _stage.Size.Y + 10;
-                door.Size = PortalCard.Big(pad, _stage.Size.X * 0.9f);
-                // Centres the door horizontally, and vertically within pad, raised by 8 pixels.
-                door.Position = new Vector2((_stage.Size.X - door.Size.X) / 2, -8 + (pad - door.Size.Y) / 2);
+                var height = _stage.Size.Y + 10;
+                door.Size = PortalCard.Big(height, _stage.Size.X * 0.9f);
+                // Centres the door horizontally, and vertically within height, raised by 8 pixels.
+                door.Position = new Vector2((_stage.Size.X - door.Size.X) / 2, -8 + (height - door.Size.Y) / 2);
             };
             // Leaves _picture, _video and _wait null; Go and _Process test _list.Count first and
             // never reach them.
@@ -113,7 +113,7 @@ public partial class Viewer : VBoxContainer
                 };
                 // Video thumbnails show the cover with a play badge, since Clip is set.
                 f.Show(vid ? a.Cover : _list[i]);
-                _small.Add(f);
+                _thumbs.Add(f);
                 row.AddChild(f);
             }
 
@@ -134,7 +134,7 @@ public partial class Viewer : VBoxContainer
         _playing = false;
         // Video entries pass null, which clears the picture and stops its polling.
         _picture.Show(_list[_at].Kind == "image" ? _list[_at] : null);
-        for (var j = 0; j < _small.Count; j++) _small[j].Chosen = j == _at;
+        for (var j = 0; j < _thumbs.Count; j++) _thumbs[j].Chosen = j == _at;
     }
 
     public override void _Process(double delta)
@@ -171,7 +171,7 @@ public partial class Viewer : VBoxContainer
         _video.Play();
         // The aspect is set only on the frame playback starts, and a texture with zero height
         // leaves the previous value.
-        if (_video.GetVideoTexture() is var vt && vt != null && vt.GetHeight() > 0)
+        if (_video.GetVideoTexture() is { } vt && vt.GetHeight() > 0)
             ((ShaderMaterial)_video.Material).SetShaderParameter("pic_aspect", (float)vt.GetWidth() / vt.GetHeight());
     }
 
